@@ -1,0 +1,21 @@
+using System;
+
+namespace IXVEVO.PlatformCertificate.Shared.Installer.CustomException
+{
+    /// <summary>
+    /// Catching this type also catches CertificateExtractionException, since that type derives from
+    /// it.
+    /// </summary>
+    public class CertificateInstallerException : Exception
+    {
+        public CertificateInstallerException() { }
+
+        public CertificateInstallerException(string message) : base(message)
+        {
+        }
+
+        public CertificateInstallerException(string message, System.Exception innerException) : base(message, innerException)
+        {
+        }
+    }
+}
