@@ -6,9 +6,9 @@ namespace IXVEVO.PlatformCertificate.Installer;
 public record CertificateBundle(
     byte[] PlatCertBytes,
     string PlatCertName,
-    string SwidFileName,
-    byte[] SwidBytes,
-    string RimelFileName,
-    byte[] RimelBytes,
-    byte[] IcaBytes,
-    byte[] RootCaBytes);
+    string SwidFileName = null,
+    byte[] SwidBytes = null,
+    string RimelFileName = null,
+    byte[] RimelBytes = null,
+    byte[] IcaBytes = null,
+    byte[] RootCaBytes = null);

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Security.Cryptography.X509Certificates;
 using IXVEVO.PlatformCertificate.Logging.Abstractions;
+using IXVEVO.PlatformCertificate.Logging.Adapters;
 using IXVEVO.PlatformCertificate.Registry.Constants;
 using IXVEVO.PlatformCertificate.Util;
 using IXVEVO.PlatformCertificate.Util.Exceptions;
@@ -40,6 +41,16 @@ namespace IXVEVO.PlatformCertificate.Tpm
         private bool _isInitialized;
 
         private readonly ILoggerAdapter _logger;
+
+        /// <summary>
+        /// Creates the TPM methods; <see cref="CreateTpm"/> connects to the TPM.
+        /// </summary>
+        /// <param name="logger">Logger; none when null.</param>
+        public TpmMethods(ILoggerAdapter? logger = null)
+        {
+            _logger = logger ?? NullLoggerAdapter.Instance;
+            _eccCurves = new[] { EccCurve.NistP256, EccCurve.NistP384 };
+        }
 
         /// <inheritdoc />
         public TpmAlgId TpmAlgId { get; set; }

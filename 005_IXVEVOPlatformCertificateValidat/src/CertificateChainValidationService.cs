@@ -4,7 +4,6 @@ using System.Linq;
 using IXVEVO.PlatformCertificate.Registry.Constants;
 using IXVEVO.PlatformCertificate.Util.Exceptions;
 using IXVEVO.PlatformCertificate.Util.Extensions;
-using IXVEVO.PlatformCertificate.Util.Utils;
 using IXVEVO.PlatformCertificate.Validator.Models;
 using IXVEVO.PlatformCertificate.Logging.Abstractions;
 using IXVEVO.PlatformCertificate.Logging.Adapters;
@@ -56,6 +55,18 @@ namespace IXVEVO.PlatformCertificate.Validator.Services
             ValidatePlatformCertificateInChain(platformCertificate, ica, validateRevocation);
 
             _logger.Information("Certificate chain validation completed successfully");
+            return new CertificateValidationResult(true, true, true, null);
+        }
+
+        /// <summary>
+        ///     Validates the platform certificate against its issuing ICA only: validity period, AKI/SKI, issuer DN and signature
+        /// </summary>
+        /// <param name="platformCertificate">The platform certificate</param>
+        /// <param name="icaCertificateBytes">The ICA certificate</param>
+        /// <returns>The validation result</returns>
+        public CertificateValidationResult ValidateAgainstIca(X509V2AttributeCertificate platformCertificate, byte[] icaCertificateBytes)
+        {
+            ValidatePlatformCertificateInChain(platformCertificate, new X509CertificateParser().ReadCertificate(icaCertificateBytes));
             return new CertificateValidationResult(true, true, true, null);
         }
 

@@ -60,6 +60,33 @@ namespace IXVEVO.PlatformCertificate.Validator.Services
         }
 
         /// <summary>
+        ///     Validates a platform certificate with the EK certificate and the ICA alone (no root CA)
+        /// </summary>
+        /// <param name="platformCertificate">The platform certificate</param>
+        /// <param name="ekCertificateBytes">The EK certificate</param>
+        /// <param name="icaCertificateBytes">The ICA certificate</param>
+        /// <param name="setValidityState">True to report a failed check in the result instead of throwing it</param>
+        /// <returns>Certificate validation result</returns>
+        public CertificateValidationResult ValidatePlatformCertificate(X509V2AttributeCertificate platformCertificate,
+            byte[] ekCertificateBytes, byte[] icaCertificateBytes, bool setValidityState)
+        {
+            try
+            {
+                if (!_ekValidationService.IsCertificateHolderFromDevice(platformCertificate.Holder, ekCertificateBytes))
+                {
+                    throw CertificateValidationException.ValidationFailed(
+                        "Platform certificate holder (EK) does not match the EK certificate on this device", InternalErrorOpCodes.EkCertHolderMismatch);
+                }
+
+                return _chainValidationService.ValidateAgainstIca(platformCertificate, icaCertificateBytes);
+            }
+            catch (CertificateValidationException e) when (setValidityState)
+            {
+                return new CertificateValidationResult(false, false, false, e.GetErrorMessage());
+            }
+        }
+
+        /// <summary>
         ///     Releases resources used by this instance
         /// </summary>
         public void Dispose()

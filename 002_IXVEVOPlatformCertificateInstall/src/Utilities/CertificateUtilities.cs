@@ -10,14 +10,14 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Xml;
-using IXVEVO.PlatformCertificate.Shared.Installer.Logging;
+using IXVEVO.PlatformCertificate.Logging.Abstractions;
+using IXVEVO.PlatformCertificate.Logging.Adapters;
 using IXVEVO.PlatformCertificate.Shared.Installer.CustomException;
 using Org.BouncyCastle.Asn1;
 using Org.BouncyCastle.X509;
 using IXVEVO.PlatformCertificate.Installer.Uefi;
 using System.Security.Cryptography.X509Certificates;
 using IXVEVO.PlatformCertificate.Shared.Installer.Utilities;
-using IXVEVO.PlatformCertificate.Installer.Certificate;
 
 namespace IXVEVO.PlatformCertificate.Installer.Utilities
 {
