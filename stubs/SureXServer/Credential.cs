@@ -119,7 +119,7 @@ namespace SureXServer
     /// <summary>
     /// TPM2_MakeCredential with an empty object name, and the KDFa it rests on.
     /// </summary>
-    internal static class Credential
+    public static class Credential
     {
         /// <summary>
         /// Protects <paramref name="credential"/> to the RSA endorsement key: returns the credential blob

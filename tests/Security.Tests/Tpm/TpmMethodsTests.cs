@@ -6,8 +6,6 @@ using IXVEVO.PlatformCertificate.Tpm;
 using IXVEVO.PlatformCertificate.Util.Exceptions;
 using Org.BouncyCastle.Asn1.X9;
 using Org.BouncyCastle.Crypto.Digests;
-using Org.BouncyCastle.Crypto.Encodings;
-using Org.BouncyCastle.Crypto.Engines;
 using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Crypto.Signers;
 using Org.BouncyCastle.Math;
@@ -88,7 +86,7 @@ namespace Security.Tests.Tpm
             var ekKey = (RsaKeyParameters)new X509CertificateParser()
                 .ReadCertificate(tpm.GetEndorsementCertificateFromEkIndex(EkIndex)).GetPublicKey();
             var aesKey = SecureRandom.GetNextBytes(new SecureRandom(), 32);
-            var (blob, secret) = MakeCredential(ekKey, aesKey);
+            var (blob, secret) = SureXServer.Credential.Make(ekKey, aesKey, new SecureRandom());
 
             Assert.Equal(aesKey, tpm.ActivateIdentity(iak.PrivateKey, ek.PrivateKey, ek.PublicKey, blob, secret));
 
@@ -108,37 +106,5 @@ namespace Security.Tests.Tpm
             Assert.Empty(TpmUtil.ExtractEkCertificate(Enumerable.Repeat((byte)0xFF, 64).ToArray(), EkIndex));
             Assert.Empty(TpmUtil.ExtractEkCertificate(longForm.Take(100).ToArray(), EkIndex));
         }
-
-        /// <summary>
-        /// MakeCredential as the contract defines it (TPM 2.0 Part 1 §24, empty object name): returns the
-        /// credential blob as the server sends it and the encrypted seed.
-        /// </summary>
-        private static (byte[] Blob, byte[] Secret) MakeCredential(RsaKeyParameters ek, byte[] credential)
-        {
-            var seed = SecureRandom.GetNextBytes(new SecureRandom(), 32);
-            var oaep = new OaepEncoding(new RsaEngine(), new Sha256Digest(), new Sha256Digest(), Encoding.ASCII.GetBytes("IDENTITY\0"));
-            oaep.Init(true, new ParametersWithRandom(ek, new SecureRandom()));
-            var secret = oaep.ProcessBlock(seed, 0, seed.Length);
-
-            var cfb = CipherUtilities.GetCipher("AES/CFB/NoPadding");
-            cfb.Init(true, new ParametersWithIV(new KeyParameter(KDFa(seed, "STORAGE", 128)), new byte[16]));
-            var encIdentity = cfb.DoFinal(Arrays.Concatenate(BigEndian(credential.Length).Skip(2).ToArray(), credential));
-            var hmac = MacUtilities.CalculateMac("HMAC-SHA256", new KeyParameter(KDFa(seed, "INTEGRITY", 256)), encIdentity);
-
-            return (Arrays.ConcatenateAll(BigEndian(hmac.Length), hmac, BigEndian(encIdentity.Length), encIdentity), secret);
-        }
-
-        private static byte[] KDFa(byte[] key, string label, int bits)
-        {
-            var output = Array.Empty<byte>();
-            for (var i = 1; output.Length < bits / 8; i++)
-            {
-                output = Arrays.Concatenate(output, MacUtilities.CalculateMac("HMAC-SHA256", new KeyParameter(key),
-                    Arrays.ConcatenateAll(BigEndian(i), Encoding.ASCII.GetBytes(label), new byte[1], BigEndian(bits))));
-            }
-            return output.Take(bits / 8).ToArray();
-        }
-
-        private static byte[] BigEndian(int value) => new[] { (byte)(value >> 24), (byte)(value >> 16), (byte)(value >> 8), (byte)value };
     }
 }
