@@ -47,13 +47,7 @@ namespace IXVEVO.PlatformCertificate.Validator.Services
             byte[] ekCertificateBytes, byte[] icaCertificateBytes, byte[] rootCaCertificateBytes, bool validateRevocation = false)
         {
             // First validate that the EK certificate matches the certificate holder
-            if (!_ekValidationService.IsCertificateHolderFromDevice(platformCertificate.Holder, ekCertificateBytes))
-            {
-                throw CertificateValidationException.ValidationFailed(
-                    "Platform certificate holder (EK) does not match the EK certificate on this device", InternalErrorOpCodes.EkCertHolderMismatch);
-            }
-
-            _logger.Information("Successfully validated platform certificate EK holder");
+            ValidateHolder(platformCertificate, ekCertificateBytes);
 
             // Then validate the certificate chain
             return _chainValidationService.ValidateChain(platformCertificate, icaCertificateBytes, rootCaCertificateBytes, validateRevocation);
@@ -72,18 +66,27 @@ namespace IXVEVO.PlatformCertificate.Validator.Services
         {
             try
             {
-                if (!_ekValidationService.IsCertificateHolderFromDevice(platformCertificate.Holder, ekCertificateBytes))
-                {
-                    throw CertificateValidationException.ValidationFailed(
-                        "Platform certificate holder (EK) does not match the EK certificate on this device", InternalErrorOpCodes.EkCertHolderMismatch);
-                }
-
+                ValidateHolder(platformCertificate, ekCertificateBytes);
                 return _chainValidationService.ValidateAgainstIca(platformCertificate, icaCertificateBytes);
             }
             catch (CertificateValidationException e) when (setValidityState)
             {
                 return new CertificateValidationResult(false, false, false, e.GetErrorMessage());
             }
+        }
+
+        /// <summary>
+        ///     Throws when the platform certificate's holder is not the EK certificate on this device
+        /// </summary>
+        private void ValidateHolder(X509V2AttributeCertificate platformCertificate, byte[] ekCertificateBytes)
+        {
+            if (!_ekValidationService.IsCertificateHolderFromDevice(platformCertificate.Holder, ekCertificateBytes))
+            {
+                throw CertificateValidationException.ValidationFailed(
+                    "Platform certificate holder (EK) does not match the EK certificate on this device", InternalErrorOpCodes.EkCertHolderMismatch);
+            }
+
+            _logger.Information("Successfully validated platform certificate EK holder");
         }
 
         /// <summary>
