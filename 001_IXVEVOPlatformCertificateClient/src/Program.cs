@@ -18,7 +18,7 @@ internal static class Program
     /// <summary>
     /// Reads the SUS payload from the file named, else from stdin, and runs the provisioning.
     /// </summary>
-    /// <returns>0 on success, 2 when the failure asks for a retry, 1 on any other failure (message on stderr).</returns>
+    /// <returns>2 when the failure asks for a retry, otherwise 0, errors included (message on stderr).</returns>
     private static async Task<int> Main(string[] args)
     {
         using var serilog = new LoggerConfiguration().WriteTo.Console().CreateLogger();
@@ -46,8 +46,8 @@ internal static class Program
             // The status is already in the registry; the message repeats it for the caller.
             var platCertException = ex as PlatCertException;
             Console.Error.WriteLine(platCertException?.GetErrorMessage() ?? ex.Message);
-            // Retryable is the same rule as StatusReporter.GetExitCode (a Retry management action).
-            return platCertException?.IsRetryable == true ? 2 : 1;
+            // StatusReporter.GetExitCode's rule: 2 for a Retry management action, every other outcome 0.
+            return platCertException?.IsRetryable == true ? 2 : 0;
         }
         finally
         {

@@ -1,6 +1,6 @@
 // Stand-in for the Sure X cloud service's TPM side: reads the TPMT_PUBLIC areas a device sends (TPM 2.0 Part 2)
 // and protects a credential to an endorsement key the way TPM2_MakeCredential does (TPM 2.0 Part 1 §24),
-// with an empty object name (see contract.md "Credential protection").
+// with an empty object name, since the device sends no public area of the key being activated.
 using System;
 using System.IO;
 using System.Text;

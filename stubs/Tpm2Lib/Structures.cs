@@ -532,21 +532,19 @@ namespace Tpm2Lib
             _data = data;
         }
 
-        /// <summary>Reads an integer (byte, ushort, int or uint).</summary>
+        /// <summary>Reads a big-endian 32-bit integer (only int is supported).</summary>
         public T Get<T>()
         {
-            var size = typeof(T) == typeof(byte) ? 1 : typeof(T) == typeof(ushort) ? 2 : 4;
-            uint value = 0;
-            foreach (var b in Take(size))
+            if (typeof(T) != typeof(int))
+            {
+                throw new NotSupportedException("Cannot read " + typeof(T));
+            }
+            var value = 0;
+            foreach (var b in Take(4))
             {
                 value = (value << 8) | b;
             }
-            object result = typeof(T) == typeof(int) ? (int)value
-                : typeof(T) == typeof(uint) ? value
-                : typeof(T) == typeof(ushort) ? (ushort)value
-                : typeof(T) == typeof(byte) ? (object)(byte)value
-                : throw new NotSupportedException("Cannot read " + typeof(T));
-            return (T)result;
+            return (T)(object)value;
         }
 
         /// <summary>Reads count bytes (only byte arrays are supported).</summary>

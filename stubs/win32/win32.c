@@ -139,26 +139,11 @@ int OpenProcessToken(void *process, uint32_t access, void **token)
     return 1;
 }
 
-int LookupPrivilegeValueA(const char *system, const char *name, int64_t *luid)
+int LookupPrivilegeValue(const char *system, const char *name, int64_t *luid)
 {
     (void)system;
     *luid = name != NULL ? (int64_t)strlen(name) : 0;
     return 1;
-}
-
-int LookupPrivilegeValueW(const uint16_t *system, const uint16_t *name, int64_t *luid)
-{
-    size_t n = 0;
-    (void)system;
-    while (name != NULL && name[n] != 0)
-        n++;
-    *luid = (int64_t)n;
-    return 1;
-}
-
-int LookupPrivilegeValue(const char *system, const char *name, int64_t *luid)
-{
-    return LookupPrivilegeValueA(system, name, luid);
 }
 
 int AdjustTokenPrivileges(void *token, int disableAll, void *newState, uint32_t length, void *previous, void *returnLength)

@@ -50,12 +50,12 @@ namespace Security.Tests.Client
         }
 
         [Fact]
-        public void BadPayload_AndUnreachableServer_ExitOne_WithTheErrorInStatusAndEvents()
+        public void BadPayload_AndUnreachableServer_ExitZero_WithTheErrorInStatusAndEvents()
         {
             using var device = new ClientDevice();
 
             var badPayload = device.RunClient(ClientDevice.Payload("3.0"));
-            Assert.Equal(1, badPayload.ExitCode);
+            Assert.Equal(0, badPayload.ExitCode);
             Assert.Contains("Unsupported payload version", badPayload.Error);
             var status = device.Reg("query", ClientDevice.StatusKey).Output;
             Assert.Matches(@"Success\s+REG_DWORD\s+0x0", status);
@@ -64,7 +64,7 @@ namespace Security.Tests.Client
 
             // No server listens at ApiBaseUrl.
             var noServer = device.RunClient(ClientDevice.Payload("4.0"));
-            Assert.Equal(1, noServer.ExitCode);
+            Assert.Equal(0, noServer.ExitCode);
             Assert.Contains("Nonce request failed", device.Reg("query", ClientDevice.StatusKey).Output);
         }
     }

@@ -22,7 +22,7 @@ namespace Security.Tests.Tpm
     {
         private const uint EkIndex = 0x01C00002;
 
-        // TPMT_PUBLIC of the TCG EK template (contract): RSA, SHA-256, attributes 0x000300B2, the EK policy,
+        // TPMT_PUBLIC of the TCG EK template (TPM 2.0 Part 2, TPMT_PUBLIC): RSA, SHA-256, attributes 0x000300B2, the EK policy,
         // AES-128-CFB, NULL scheme, 2048 bits, exponent 0, then the 256-byte modulus.
         private const string EkPublicHeader = "0001000b000300b20020" +
             "837197674484b3f81a90cc8d46a5d724fd52d76e06520b64f2a1da1b331469aa" + "000600800043" + "0010" + "0800" + "00000000" + "0100";
