@@ -101,7 +101,7 @@ namespace Security.Tests.NotificationApp
             Assert.Equal(DeviceEvent.DevNodeChanged, device.EventDispatched);
             Assert.Null(device.Dbcc_name);
 
-            Assert.NotNull(RoundTrip(NotificationAppMessageType.ResumeSuspendedItem, new ResumeSuspendedItem()));
+            Assert.Equal(item.Guid, RoundTrip(NotificationAppMessageType.ResumeSuspendedItem, new ResumeSuspendedItem { Guid = item.Guid }).Guid);
             Assert.NotNull(RoundTrip(NotificationAppMessageType.RemoveNetworkIsolation, new ChangeNetworkIsolationState()));
         }
 

@@ -1,3 +1,5 @@
+using System;
+
 namespace NotificationApp.NamedPipe.Message.ResumeSuspendedItem
 {
     /// <summary>
@@ -5,5 +7,9 @@ namespace NotificationApp.NamedPipe.Message.ResumeSuspendedItem
     /// </summary>
     public class ResumeSuspendedItem
     {
+        /// <summary>
+        /// The Guid of the item to resume, as QuarantinedItem carries it.
+        /// </summary>
+        public Guid Guid { get; set; }
     }
 }
