@@ -1,4 +1,5 @@
 using System;
+using System.Text.RegularExpressions;
 using IXVEVO.PlatformCertificate.Registry.Constants;
 
 namespace IXVEVO.PlatformCertificate.Util.Exceptions
@@ -150,9 +151,11 @@ namespace IXVEVO.PlatformCertificate.Util.Exceptions
             // Handle escaped quotes
             while (valueEnd < json.Length)
             {
-                // A quote ends the value unless the character before it is a backslash, so a value
-                // ending in an escaped backslash, as in "a\\", is read past its real end.
-                if (json[valueEnd] == '"' && json[valueEnd - 1] != '\\')
+                // A backslash escapes the character after it, so that character is skipped; the
+                // first unescaped quote ends the value.
+                if (json[valueEnd] == '\\')
+                    valueEnd++;
+                else if (json[valueEnd] == '"')
                     break;
                 valueEnd++;
             }
@@ -160,13 +163,12 @@ namespace IXVEVO.PlatformCertificate.Util.Exceptions
             // With no closing quote, valueEnd reaches json.Length and the rest of the text is
             // taken as the value.
             var rawValue = json.Substring(valueStart + 1, valueEnd - valueStart - 1);
-            // Unescape JSON string: \n → newline, \" → ", \\ → \
-            return rawValue
-                .Replace("\\n", "\n")
-                .Replace("\\r", "\r")
-                .Replace("\\t", "\t")
-                .Replace("\\\"", "\"")
-                .Replace("\\\\", "\\");
+            // Unescape JSON string in one pass, so an escaped backslash is never read again as the
+            // start of an escape: \n → newline, \" → ", \\ → \
+            return Regex.Replace(rawValue, @"\\([nrt""\\])", m =>
+                m.Groups[1].Value == "n" ? "\n" :
+                m.Groups[1].Value == "r" ? "\r" :
+                m.Groups[1].Value == "t" ? "\t" : m.Groups[1].Value);
         }
 
         /// <summary>

@@ -17,6 +17,9 @@ namespace Security.Tests.Util
 
             Assert.Equal(original.ErrorCode, parsed.ErrorCode);
             Assert.Equal(original.ErrorMessage, parsed.ErrorMessage);
+            var paths = ErrorInstance.FromJson(new ErrorInstance("C:\\codes\\", "C:\\new\\temp\\").ToString());
+            Assert.Equal("C:\\codes\\", paths.ErrorCode);
+            Assert.Equal("C:\\new\\temp\\", paths.ErrorMessage);
             Assert.Throws<ArgumentException>(() => ErrorInstance.FromJson("not json"));
             Assert.Throws<ArgumentException>(() => ErrorInstance.FromJson("{\"ErrorMessage\":\"no code\"}"));
         }
