@@ -91,7 +91,7 @@ namespace IXVEVO.PlatformCertificate.Validator.Services
 
             if (validateRevocation)
             {
-                var revocationResult = _crlRevocationService.CheckCertificateRevocation(rootCa);
+                var revocationResult = _crlRevocationService.CheckCertificateRevocation(rootCa, rootCa);
                 if (revocationResult.Status == RevocationStatus.REVOKED)
                 {
                     throw CertificateValidationException.CertificateAuthorityInvalid($"Root CA certificate is revoked: {revocationResult.Message}", InternalErrorOpCodes.RootCaNotValid);
@@ -128,7 +128,7 @@ namespace IXVEVO.PlatformCertificate.Validator.Services
 
             if (validateRevocation)
             {
-                var revocationResult = _crlRevocationService.CheckCertificateRevocation(ica);
+                var revocationResult = _crlRevocationService.CheckCertificateRevocation(ica, rootCa);
                 if (revocationResult.Status == RevocationStatus.REVOKED)
                 {
                     throw CertificateValidationException.ChainValidationFailed($"ICA certificate is revoked: {revocationResult.Message}", InternalErrorOpCodes.InvalidCertificateChain);
@@ -166,7 +166,7 @@ namespace IXVEVO.PlatformCertificate.Validator.Services
 
             if (validateRevocation)
             {
-                var revocationResult = _crlRevocationService.CheckCertificateRevocation(platformCertificate);
+                var revocationResult = _crlRevocationService.CheckCertificateRevocation(platformCertificate, ica);
                 if (revocationResult.Status == RevocationStatus.REVOKED)
                 {
                     throw CertificateValidationException.ChainValidationFailed($"Platform certificate is revoked: {revocationResult.Message}", InternalErrorOpCodes.InvalidCertificateChain);

@@ -49,8 +49,9 @@ namespace IXVEVO.PlatformCertificate.Validator.Services
         ///     This method takes an X.509 v2 attribute certificate parameter.
         /// </summary>
         /// <param name="certificate">The X.509 v2 attribute certificate to check for revocation.</param>
+        /// <param name="issuerCertificate">The certificate of the issuer, whose key must have signed the CRL.</param>
         /// <returns>A RevocationResult that includes the revocation status, any context, and any error messages</returns>
-        public RevocationResult CheckCertificateRevocation(X509V2AttributeCertificate certificate)
+        public RevocationResult CheckCertificateRevocation(X509V2AttributeCertificate certificate, X509Certificate issuerCertificate)
         {
             try
             {
@@ -69,7 +70,7 @@ namespace IXVEVO.PlatformCertificate.Validator.Services
                     return new RevocationResult(RevocationStatus.UNAVAILABLE, unavailableMessage);
                 }
 
-                var revocationResult = IsCertificateRevoked(certificate.SerialNumber, crlData);
+                var revocationResult = IsCertificateRevoked(certificate.SerialNumber, crlData, issuerCertificate);
                 return revocationResult;
             }
             catch (Exception e)
@@ -85,8 +86,9 @@ namespace IXVEVO.PlatformCertificate.Validator.Services
         ///     This method takes an X.509 certificate parameter.
         /// </summary>
         /// <param name="certificate">The X.509 certificate to check for revocation.</param>
+        /// <param name="issuerCertificate">The certificate of the issuer, whose key must have signed the CRL.</param>
         /// <returns>A RevocationResult that includes the revocation status, any context, and any error messages</returns>
-        public RevocationResult CheckCertificateRevocation(X509Certificate certificate)
+        public RevocationResult CheckCertificateRevocation(X509Certificate certificate, X509Certificate issuerCertificate)
         {
             try
             {
@@ -105,7 +107,7 @@ namespace IXVEVO.PlatformCertificate.Validator.Services
                     return new RevocationResult(RevocationStatus.UNAVAILABLE, unavailableMessage);
                 }
 
-                var revocationResult = IsCertificateRevoked(certificate.SerialNumber, crlData);
+                var revocationResult = IsCertificateRevoked(certificate.SerialNumber, crlData, issuerCertificate);
                 return revocationResult;
             }
             catch (Exception e)
@@ -121,12 +123,16 @@ namespace IXVEVO.PlatformCertificate.Validator.Services
         /// </summary>
         /// <param name="serialNumber">The serial number of the certificate to check.</param>
         /// <param name="crlData">The CRL data to check against.</param>
+        /// <param name="issuerCertificate">The certificate of the issuer, whose name and key the CRL must carry.</param>
         /// <returns>A RevocationResult that includes the revocation status, any context, and any error messages</returns>
-        private RevocationResult IsCertificateRevoked(Org.BouncyCastle.Math.BigInteger serialNumber, byte[] crlData)
+        private RevocationResult IsCertificateRevoked(Org.BouncyCastle.Math.BigInteger serialNumber, byte[] crlData, X509Certificate issuerCertificate)
         {
             try
             {
                 var crl     = new X509Crl(crlData);
+                if (!crl.IssuerDN.Equivalent(issuerCertificate.SubjectDN))
+                    throw new InvalidOperationException($"CRL issuer {crl.IssuerDN} is not the certificate issuer {issuerCertificate.SubjectDN}");
+                crl.Verify(issuerCertificate.GetPublicKey());
                 var revoked = crl.GetRevokedCertificate(serialNumber);
 
                 if (revoked != null)
@@ -135,6 +141,9 @@ namespace IXVEVO.PlatformCertificate.Validator.Services
                     _logger.Warning(message);
                     return new RevocationResult(RevocationStatus.REVOKED, message);
                 }
+
+                if (crl.NextUpdate == null || crl.NextUpdate.Value < DateTime.UtcNow)
+                    throw new InvalidOperationException($"CRL of {crl.IssuerDN} is out of date (next update {crl.NextUpdate})");
 
                 return new RevocationResult(RevocationStatus.PASSED);
             }
@@ -170,9 +179,10 @@ namespace IXVEVO.PlatformCertificate.Validator.Services
             catch (Exception e)
             {
                 _logger.Warning("Error extracting CRL distribution points: {Message}", e.GetInnermostMessage());
+                throw;
             }
 
-            return new List<string>();
+            throw new InvalidOperationException("CRL Distribution Points extension is not a sequence");
         }
 
         /// <summary>

@@ -13,14 +13,16 @@ namespace IXVEVO.PlatformCertificate.Validator.Services
         ///     Checks an X.509 certificate for revocation
         /// </summary>
         /// <param name="certificate">The certificate to check</param>
+        /// <param name="issuerCertificate">The certificate of its issuer, whose key must have signed the CRL</param>
         /// <returns>The revocation result</returns>
-        RevocationResult CheckCertificateRevocation(X509Certificate certificate);
+        RevocationResult CheckCertificateRevocation(X509Certificate certificate, X509Certificate issuerCertificate);
 
         /// <summary>
         ///     Checks an X.509 v2 attribute certificate for revocation
         /// </summary>
         /// <param name="certificate">The attribute certificate to check</param>
+        /// <param name="issuerCertificate">The certificate of its issuer, whose key must have signed the CRL</param>
         /// <returns>The revocation result</returns>
-        RevocationResult CheckCertificateRevocation(X509V2AttributeCertificate certificate);
+        RevocationResult CheckCertificateRevocation(X509V2AttributeCertificate certificate, X509Certificate issuerCertificate);
     }
 }

@@ -6,6 +6,7 @@ using IXVEVO.PlatformCertificate.Http.Wrapper;
 using IXVEVO.PlatformCertificate.Util.Exceptions;
 using IXVEVO.PlatformCertificate.Validator.Models;
 using IXVEVO.PlatformCertificate.Validator.Services;
+using Org.BouncyCastle.Asn1;
 using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.X509;
 using Xunit;
@@ -81,12 +82,12 @@ namespace Security.Tests.Validator
             const string url = "http://crl.test/ica.crl";
             var listed = TestCertificates.CreatePlatformCertificate(Ek, Chain.Ica, Serial, crlUrl: url);
             var unlisted = TestCertificates.CreatePlatformCertificate(Ek, Chain.Ica, Serial, crlUrl: url);
-            var http = new FakeHttp { [url] = TestCertificates.CreateCrl(Chain.Ica, listed.SerialNumber) };
+            var http = new FakeHttp { [url] = TestCertificates.CreateCrl(Chain.Ica, null, listed.SerialNumber) };
             using var revocation = new CertificateRevocationService(http);
             using var validator = new PlatformCertValidatorService(null, new CertificateChainValidationService(revocation));
 
-            Assert.Equal(RevocationStatus.REVOKED, revocation.CheckCertificateRevocation(listed).Status);
-            Assert.Equal(RevocationStatus.PASSED, revocation.CheckCertificateRevocation(unlisted).Status);
+            Assert.Equal(RevocationStatus.REVOKED, revocation.CheckCertificateRevocation(listed, Chain.Ica.Certificate).Status);
+            Assert.Equal(RevocationStatus.PASSED, revocation.CheckCertificateRevocation(unlisted, Chain.Ica.Certificate).Status);
             Assert.True(validator.ValidatePlatformCertificate(unlisted, EkBytes, IcaBytes, RootBytes, validateRevocation: true).IsValid);
             var thrown = Assert.Throws<CertificateValidationException>(
                 () => validator.ValidatePlatformCertificate(listed, EkBytes, IcaBytes, RootBytes, validateRevocation: true));
@@ -99,9 +100,32 @@ namespace Security.Tests.Validator
             using var revocation = new CertificateRevocationService(new FakeHttp());
 
             Assert.Equal(RevocationStatus.PASSED,
-                revocation.CheckCertificateRevocation(TestCertificates.CreatePlatformCertificate(Ek, Chain.Ica, Serial)).Status);
+                revocation.CheckCertificateRevocation(TestCertificates.CreatePlatformCertificate(Ek, Chain.Ica, Serial), Chain.Ica.Certificate).Status);
             Assert.Equal(RevocationStatus.UNAVAILABLE,
-                revocation.CheckCertificateRevocation(TestCertificates.CreatePlatformCertificate(Ek, Chain.Ica, Serial, crlUrl: "http://crl.test/none.crl")).Status);
+                revocation.CheckCertificateRevocation(TestCertificates.CreatePlatformCertificate(Ek, Chain.Ica, Serial, crlUrl: "http://crl.test/none.crl"), Chain.Ica.Certificate).Status);
+        }
+
+        [Theory]
+        [InlineData("signed by another key")]
+        [InlineData("out of date")]
+        [InlineData("distribution points not a sequence")]
+        [InlineData("distribution point not parsable")]
+        public void Revocation_IsUnavailable_ForAnUntrustedCrlOrAMalformedExtension(string fault)
+        {
+            const string url = "http://crl.test/ica.crl";
+            var certificate = fault switch
+            {
+                "distribution points not a sequence" => TestCertificates.CreatePlatformCertificate(Ek, Chain.Ica, Serial, crlExtension: new DerUtf8String(url)),
+                "distribution point not parsable" => TestCertificates.CreatePlatformCertificate(Ek, Chain.Ica, Serial, crlExtension: new DerSequence(new DerInteger(1))),
+                _ => TestCertificates.CreatePlatformCertificate(Ek, Chain.Ica, Serial, crlUrl: url)
+            };
+            // The other ICA has the same name as the certificate's issuer; neither CRL lists the certificate.
+            var crl = fault == "out of date"
+                ? TestCertificates.CreateCrl(Chain.Ica, DateTime.UtcNow.AddHours(-1))
+                : TestCertificates.CreateCrl(OtherIca);
+            using var revocation = new CertificateRevocationService(new FakeHttp { [url] = crl });
+
+            Assert.Equal(RevocationStatus.UNAVAILABLE, revocation.CheckCertificateRevocation(certificate, Chain.Ica.Certificate).Status);
         }
 
         /// <summary>Serves the CRLs it holds by address; any other address fails as an unreachable server would.</summary>

@@ -50,10 +50,12 @@ namespace Security.Tests.Validator
         /// <summary>
         /// A platform attribute certificate: holder = the EK certificate's issuer and serial, issuer = the ICA subject
         /// (or <paramref name="issuerName"/>), AKI = the ICA SKI, signed with the ICA key; attribute 2.23.133.5.1.7.2
-        /// carries <paramref name="deviceSerial"/>; validity defaults to now-1 day .. now+10 years.
+        /// carries <paramref name="deviceSerial"/>; validity defaults to now-1 day .. now+10 years; the CRL distribution
+        /// points extension names <paramref name="crlUrl"/>, or holds <paramref name="crlExtension"/> as it is.
         /// </summary>
         public static X509V2AttributeCertificate CreatePlatformCertificate(X509Certificate ekCertificate, TestIssuer ica,
-            string deviceSerial, DateTime? notBefore = null, DateTime? notAfter = null, X509Name? issuerName = null, string? crlUrl = null)
+            string deviceSerial, DateTime? notBefore = null, DateTime? notAfter = null, X509Name? issuerName = null, string? crlUrl = null,
+            Asn1Encodable? crlExtension = null)
         {
             var generator = new X509V2AttributeCertificateGenerator();
             generator.SetHolder(new AttributeCertificateHolder(ekCertificate));
@@ -64,9 +66,9 @@ namespace Security.Tests.Validator
             generator.AddAttribute(new X509Attribute("2.23.133.5.1.7.2", PlatformConfiguration(deviceSerial)));
             generator.AddExtension(X509Extensions.AuthorityKeyIdentifier.Id, false,
                 new AuthorityKeyIdentifier(X509ExtensionUtilities.CreateSubjectKeyIdentifier(ica.Certificate.GetPublicKey()).GetKeyIdentifier()));
-            if (crlUrl != null)
+            if (crlUrl != null || crlExtension != null)
             {
-                generator.AddExtension(X509Extensions.CrlDistributionPoints.Id, false, new CrlDistPoint(new[]
+                generator.AddExtension(X509Extensions.CrlDistributionPoints.Id, false, crlExtension ?? new CrlDistPoint(new[]
                 {
                     new DistributionPoint(new DistributionPointName(new GeneralNames(new GeneralName(GeneralName.UniformResourceIdentifier, crlUrl))), null, null)
                 }));
@@ -75,13 +77,13 @@ namespace Security.Tests.Validator
             return generator.Generate(Signer(ica.PrivateKey));
         }
 
-        /// <summary>A CRL from <paramref name="issuer"/> listing the given serial numbers.</summary>
-        public static byte[] CreateCrl(TestIssuer issuer, params BigInteger[] revokedSerials)
+        /// <summary>A CRL from <paramref name="issuer"/> listing the given serial numbers, next updated in 7 days or at <paramref name="nextUpdate"/>.</summary>
+        public static byte[] CreateCrl(TestIssuer issuer, DateTime? nextUpdate = null, params BigInteger[] revokedSerials)
         {
             var generator = new X509V2CrlGenerator();
             generator.SetIssuerDN(issuer.Certificate.SubjectDN);
             generator.SetThisUpdate(DateTime.UtcNow.AddDays(-1));
-            generator.SetNextUpdate(DateTime.UtcNow.AddDays(7));
+            generator.SetNextUpdate(nextUpdate ?? DateTime.UtcNow.AddDays(7));
             foreach (var serial in revokedSerials)
             {
                 generator.AddCrlEntry(serial, DateTime.UtcNow.AddHours(-1), CrlReason.KeyCompromise);
