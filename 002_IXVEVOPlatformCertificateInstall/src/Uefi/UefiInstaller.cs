@@ -30,10 +30,9 @@ namespace IXVEVO.PlatformCertificate.Installer.Uefi
         private readonly IKernelWrapperService _kernelWrapperService;
         private readonly IServerCoreApiService _serverCoreApiService;
         /// <summary>
-        /// The token handle is static, so all instances share it. Concurrent calls can overwrite or
-        /// close each other's handle.
+        /// The token handle of this instance, open between EnablePrivileges and DisablePrivileges.
         /// </summary>
-        private static nint _tokenHandle = IntPtr.Zero;
+        private nint _tokenHandle = IntPtr.Zero;
         private readonly ILoggerAdapter _logger;
         #endregion
 
@@ -516,10 +515,11 @@ namespace IXVEVO.PlatformCertificate.Installer.Uefi
 		private void DisablePrivileges()
 		{
             // Only the token handle is closed; the privilege stays enabled on the process. The
-            // static field is not reset, so a second call closes an already-closed handle.
+            // field is reset, so a later call never closes the same handle again.
             if (_tokenHandle != IntPtr.Zero)
             {
                 _kernelWrapperService.CloseHandle(_tokenHandle);
+                _tokenHandle = IntPtr.Zero;
             }
 		}
 		#endregion

@@ -72,9 +72,10 @@ namespace IXVEVO.PlatformCertificate.Installer.Utilities
                 using (ZipArchive archive = new ZipArchive(zipStream, ZipArchiveMode.Read))
                 {
                     // The first entry ending in ".cer" wins, matched case-sensitively on the full
-                    // path. This can also pick ica.cer or root.cer if they come first in the
-                    // archive, unlike ReadCertificateBundleFromZip.
-                    var entry = archive.Entries.FirstOrDefault(e => e.FullName.EndsWith(".cer"));
+                    // path; ica.cer and root.cer are skipped, as in ReadCertificateBundleFromZip.
+                    var entry = archive.Entries.FirstOrDefault(e => e.FullName.EndsWith(".cer") &&
+                        !e.Name.Equals("ica.cer", StringComparison.OrdinalIgnoreCase) &&
+                        !e.Name.Equals("root.cer", StringComparison.OrdinalIgnoreCase));
                     
                     if (entry != null)
                     {

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using IXVEVO.PlatformCertificate.Installer;
+using IXVEVO.PlatformCertificate.Installer.Utilities;
 using IXVEVO.PlatformCertificate.Shared.Installer.Config;
 using IXVEVO.PlatformCertificate.Shared.Installer.Constants;
 using IXVEVO.PlatformCertificate.Tpm;
@@ -118,6 +119,25 @@ namespace Security.Tests.Installer
             Assert.Equal(ReturnCode.Success, _installer.InstallCertificateBundleFromFile(path));
             Assert.Equal(newer, Esp("platform", "HPInc.SN6.BASE.cer"));
             Assert.Equal(newer, Uefi("HpPlatformCertificateBase"));
+        }
+
+        [Fact]
+        public void CertificateFileFromZipIsThePlatformCertificateWhateverTheEntryOrder()
+        {
+            var platform = Platform("SN6").GetEncoded();
+            using var zip = new MemoryStream();
+            using (var archive = new ZipArchive(zip, ZipArchiveMode.Create, true))
+            {
+                foreach (var (name, bytes) in new[] { Ica, Root, ("HPInc.SN6.BASE.cer", platform) })
+                {
+                    using var entry = archive.CreateEntry(name).Open();
+                    entry.Write(bytes, 0, bytes.Length);
+                }
+            }
+
+            Assert.True(new CertificateUtilities().ReadCertificateFileFromZip(zip.ToArray(), out var filename, out var certificate));
+            Assert.Equal("HPInc.SN6.BASE.cer", filename);
+            Assert.Equal(platform, certificate);
         }
 
         [Fact]
