@@ -124,10 +124,12 @@ public sealed class StatusReporter : IDisposable
         try
         {
             // Events are written before the status entry, and a failure in one event write is
-            // logged without stopping the rest.
+            // logged without stopping the rest. Written events are dropped, so a Dispose after a
+            // failed status write does not write them again.
             if (_events.Count > 0)
             {
                 WriteEventRegValues();
+                _events.Clear();
             }
 
             _registryService.WriteStatusEntry(_manActions.AsReadOnly());
@@ -196,9 +198,10 @@ public sealed class StatusReporter : IDisposable
                 _manActions.Count,
                 _events.Count);
         }
-        catch
+        catch (Exception ex)
         {
-            // Swallow - Dispose should not throw
+            // Logged, not thrown - Dispose should not throw
+            _logger.Error("Failed to write status to registry at Dispose: {ErrorMessage}", ex.GetInnermostMessage());
         }
     }
 

@@ -7,6 +7,7 @@ using IXVEVO.PlatformCertificate.Client.Pipeline;
 using IXVEVO.PlatformCertificate.Client.Pipeline.Models;
 using IXVEVO.PlatformCertificate.Client.SUS;
 using IXVEVO.PlatformCertificate.Client.SUS.Models;
+using IXVEVO.PlatformCertificate.Logging.Abstractions;
 using IXVEVO.PlatformCertificate.Logging.Adapters;
 using IXVEVO.PlatformCertificate.Registry;
 using IXVEVO.PlatformCertificate.Registry.Constants;
@@ -80,8 +81,36 @@ namespace Security.Tests.Client
             Assert.Equal(2, reporter.GetExitCode());
         }
 
+        [Fact]
+        public void FailedStatusWrite_IsLogged_AndTheEventsAreWrittenOnce()
+        {
+            var registry = new RecordingRegistry { FailingStatusWrites = 2 };
+            var logger = new RecordingLogger();
+            var reporter = new StatusReporter(registry, logger);
+            reporter.HandleManagementException(PayloadException.ParsingFailed("bad"));
+
+            reporter.ReportSuccess();
+            reporter.Dispose();
+
+            Assert.Single(registry.Events);
+            Assert.Contains(logger.Errors, e => e.Contains("at Dispose"));
+        }
+
+        private sealed class RecordingLogger : ILoggerAdapter
+        {
+            public List<string> Errors { get; } = new List<string>();
+
+            public void Verbose(string messageTemplate, params object?[] propertyValues) { }
+            public void Debug(string messageTemplate, params object?[] propertyValues) { }
+            public void Information(string messageTemplate, params object?[] propertyValues) { }
+            public void Warning(string messageTemplate, params object?[] propertyValues) { }
+            public void Error(string messageTemplate, params object?[] propertyValues) => Errors.Add(messageTemplate);
+        }
+
         private sealed class RecordingRegistry : IRegistryService
         {
+            public int FailingStatusWrites { get; set; }
+
             public List<string> Statuses { get; } = new List<string>();
 
             public List<Event> Events { get; } = new List<Event>();
@@ -89,7 +118,7 @@ namespace Security.Tests.Client
             public string GetApiBaseUrl() => throw new NotSupportedException();
 
             public void WriteStatusEntry(IReadOnlyList<ManAction> manActions) =>
-                Statuses.Add(string.Join(",", manActions.Select(a => $"{a.Id}:{a.ExtraInfo}")));
+                Statuses.Add(FailingStatusWrites-- > 0 ? throw new UnauthorizedAccessException("denied") : string.Join(",", manActions.Select(a => $"{a.Id}:{a.ExtraInfo}")));
 
             public void WriteStatusEntry(bool success, int errorCode, string message) => Statuses.Add("in progress");
 
