@@ -197,7 +197,7 @@ namespace SrInstaller
             {
                 const string regBase = @"SOFTWARE\Policies\IXVEVO\IXVEVO Sure Run\";
                 var regKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
-                var hpssrBaseKey = regKey.OpenSubKey(regBase, true);
+                var hpssrBaseKey = regKey.OpenSubKey(regBase);
 
                 var logValueName     = "SrInstallerLogEnabled";
                 var logValue         = hpssrBaseKey.GetValue(logValueName);
@@ -352,8 +352,8 @@ namespace SrInstaller
             // The value 2 written here is SERVICE_AUTO_START. The registry value is changed
             // directly, so the service key must already exist.
             var name = "SYSTEM\\CurrentControlSet\\Services\\" + AgentSrvName;
-            var regKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
-            var subKey = regKey.OpenSubKey(name, true);
+            using var regKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+            using var subKey = regKey.OpenSubKey(name, true);
             Log(meth + " 2");
             subKey.SetValue("Start", SERVICE_AUTO_START);
             Log(meth + " 3");
