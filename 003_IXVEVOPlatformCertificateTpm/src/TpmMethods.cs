@@ -75,6 +75,10 @@ namespace IXVEVO.PlatformCertificate.Tpm
             }
             catch (Exception ex)
             {
+                // Dispose skips a TPM that never finished initializing, so the connection and the
+                // sessions it holds are released here.
+                _tpm?.Dispose();
+                _tpm = null;
                 _logger.Error("Failed to connect to TPM: {Message}", ex.GetInnermostMessage());
                 throw TpmException.ConnectionFailed(
                     ex,
@@ -272,7 +276,7 @@ namespace IXVEVO.PlatformCertificate.Tpm
                 UpdatePolicySession(TpmCc.ActivateCredential, _sess, TpmAlgId);
 
                 // A second policy session, built with the EK's name algorithm, satisfies the EK's
-                // own authorization. It is flushed only on success, so a failure leaves it open.
+                // own authorization. It is flushed whether or not the activation succeeds.
                 var tree = new PolicyTree(ekPub.nameAlg);
                 tree.SetPolicyRoot(
                     new TpmPolicySecret(
@@ -286,14 +290,20 @@ namespace IXVEVO.PlatformCertificate.Tpm
                 );
 
                 var sessEk = _tpm.StartAuthSessionEx(TpmSe.Policy, ekPub.nameAlg);
-                sessEk.RunPolicy(_tpm, tree, null);
+                try
+                {
+                    sessEk.RunPolicy(_tpm, tree, null);
 
-                // The two sessions are applied in order. _sess authorizes aesHandle and sessEk
-                // authorizes ekHandle.
-                var tpmCred = _tpm[_sess, sessEk]
-                    .ActivateCredential(aesHandle, ekHandle, credentialBlob, encSecret);
-                _tpm.FlushContext(sessEk);
-                return tpmCred ?? Array.Empty<byte>();
+                    // The two sessions are applied in order. _sess authorizes aesHandle and sessEk
+                    // authorizes ekHandle.
+                    var tpmCred = _tpm[_sess, sessEk]
+                        .ActivateCredential(aesHandle, ekHandle, credentialBlob, encSecret);
+                    return tpmCred ?? Array.Empty<byte>();
+                }
+                finally
+                {
+                    _tpm.FlushContext(sessEk);
+                }
             }
             catch (TpmException)
             {
@@ -441,7 +451,7 @@ namespace IXVEVO.PlatformCertificate.Tpm
         {
             // The index data must be DER/X.509 that X509Certificate2 can parse, or the constructor
             // throws. Nothing here catches that.
-            var cert = new X509Certificate2(
+            using var cert = new X509Certificate2(
                 NvBufferedRead(TpmHandle.RhOwner, nvHandle, nvPublic.dataSize)
             );
 
@@ -454,7 +464,7 @@ namespace IXVEVO.PlatformCertificate.Tpm
                 case EK_INDEX_RSA_4096_1:
                 case EK_INDEX_RSA_4096_2:
                 {
-                    var rsa = cert.GetRSAPublicKey();
+                    using var rsa = cert.GetRSAPublicKey();
                     if (rsa != null)
                     {
                         var rsaParams = rsa.ExportParameters(false);
