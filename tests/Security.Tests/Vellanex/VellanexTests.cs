@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using IXVEVO.VELLANEX.Analytics.DataClasses.Resources;
 using IXVEVO.VELLANEX.Bios.PublicWmi;
+using IXVEVO.VELLANEX.Bios.PublicWmi.Models;
 using IXVEVO.VELLANEX.Watcher;
 using Xunit;
 
@@ -43,6 +45,17 @@ namespace Security.Tests.Vellanex
         public void DataClassLevelName_LoadsItsEmbeddedStrings()
         {
             Assert.Equal("Warning", DataClassLevelName.Warning);
+        }
+
+        [Fact]
+        public void BiosOrderedListSetting_KeepsTheGivenAndTheAssignedOrder()
+        {
+            var setting = new BiosOrderedListSetting(true, "Boot Order", BiosSettingAccessModeType.WriteOnly, default(BiosSettingVisibilityType),
+                "Boot", 0, false, null, null, null, new List<string> { "HDD", "USB", "NIC" });
+
+            Assert.Equal(new[] { "HDD", "USB", "NIC" }, setting.Value);
+            setting.Value = new List<string> { "NIC", "HDD", "USB" };
+            Assert.Equal("NIC,HDD,USB", setting.CurrentValueFormatted);
         }
     }
 }

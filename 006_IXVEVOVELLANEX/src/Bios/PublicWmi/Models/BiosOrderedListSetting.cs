@@ -26,7 +26,7 @@ namespace IXVEVO.VELLANEX.Bios.PublicWmi.Models
         {
             this.Value = currentValue;
 
-            _valueStorage = currentValue;
+            _valueStorage = string.Join(",", currentValue);
         }
 
         /// <summary>
@@ -49,9 +49,9 @@ namespace IXVEVO.VELLANEX.Bios.PublicWmi.Models
             set
             {
                 var result = new StringBuilder();
-                // Joins PossibleValues in their current order: {"A","B"} gives "A,B". An empty
+                // Joins the assigned entries in their order: {"A","B"} gives "A,B". An empty
                 // list stores an empty string, which Value reads back as one empty entry.
-                foreach (string possibleValue in this.PossibleValues)
+                foreach (string possibleValue in value)
                 {
                     result.Append("," + possibleValue);
                 }
@@ -66,7 +66,7 @@ namespace IXVEVO.VELLANEX.Bios.PublicWmi.Models
         /// </summary>
         public string CurrentValueFormatted
         {
-            // Raw comma-joined text. Assigning it bypasses PossibleValues.
+            // Raw comma-joined text, in the form the Value setter stores.
             get
             {
                 return _valueStorage as string;
