@@ -123,7 +123,9 @@ namespace IXVEVO.VELLANEX.Bios
                             int sizeOfPreviousPrivileges = Marshal.SizeOf(typeof(NativeMethods.TokenPrivileges));
                             int returnLength = 0;
                             bRet = NativeMethods.AdjustTokenPrivileges(hProcessToken, false /* don't disable all */, ref TP, sizeOfPreviousPrivileges, ref previous, out returnLength);
-                            if (bRet == true)
+                            // Success can still mean not all privileges were assigned; only a last
+                            // error of 0 means the privilege is now enabled.
+                            if (bRet == true && Marshal.GetLastWin32Error() == 0)
                             {
                                 bResult = true;  // We claimed privilege
                                 _alreadyClaimedPrivilege = true; // This will allow us to skip this step, if called multiple times
@@ -678,7 +680,7 @@ namespace IXVEVO.VELLANEX.Bios
 
             //  Convert the certificate public key into something (RSACryptoServiceProvider instance) we can use for the verification
             RSACryptoServiceProvider rsaAuthVar = new RSACryptoServiceProvider(3072);
-            RSAParameters rsaParams = rsaAuthVar.ExportParameters(false);
+            RSAParameters rsaParams;
             using (RSA certKeyToVerify = authVarCert.GetRSAPublicKey())
             {
                 // A certificate without an RSA public key cannot verify anything, so the signature
@@ -689,8 +691,7 @@ namespace IXVEVO.VELLANEX.Bios
                 }
                 else
                 {
-                    byte[] rsaModulus = certKeyToVerify.ExportParameters(false).Modulus;
-                    rsaParams.Modulus = rsaModulus;
+                    rsaParams = certKeyToVerify.ExportParameters(false);
                     rsaAuthVar.ImportParameters(rsaParams);
                     bValid = true;
                 }

@@ -43,6 +43,7 @@ namespace IXVEVO.VELLANEX.Core
             CheckForFileNow();
             _FolderWatcher.EnableRaisingEvents = true;
             _FolderWatcher.Created += FolderWatcher_Created;
+            _FolderWatcher.Renamed += FolderWatcher_Created;
         }
 
         public bool CheckForFileNow(bool isQuickUpdate = false)
@@ -102,10 +103,17 @@ namespace IXVEVO.VELLANEX.Core
                     }
                     else
                     {
-                        if (FileHelper.CheckFileAuthenticity(e.FullPath))
-                        {                            
-                            HpLogger.Log.Verbose("File " + e.Name + " was validated. Performing update");
-                            PerformUpdate(e.Name);
+                        try
+                        {
+                            if (FileHelper.CheckFileAuthenticity(e.FullPath))
+                            {                            
+                                HpLogger.Log.Verbose("File " + e.Name + " was validated. Performing update");
+                                PerformUpdate(e.Name);
+                            }
+                        }
+                        catch (Exception ex)
+                        {
+                            HpLogger.Log.Exception(ex, "Error on updating from file " + e.FullPath);
                         }
                     }
                     _FolderWatcher.EnableRaisingEvents = true;
@@ -139,7 +147,7 @@ namespace IXVEVO.VELLANEX.Core
                         HpLogger.Log.Verbose("Deleting existing file " + fullDestinationFileFullPath + ".");
                         File.Delete(fullDestinationFileFullPath);
                     }
-                    catch (UnauthorizedAccessException e)
+                    catch (Exception e) when (e is UnauthorizedAccessException || e is IOException)
                     {
                         HpLogger.Log.Exception(e, "Error on deleting file " + fullDestinationFileFullPath);
                     }
@@ -151,7 +159,7 @@ namespace IXVEVO.VELLANEX.Core
                     File.Move(fileLocation, fullDestinationFileFullPath);
                     renamedAlready = true;
                 }
-                catch (UnauthorizedAccessException e)
+                catch (Exception e) when (e is UnauthorizedAccessException || e is IOException)
                 {
                     HpLogger.Log.Exception(e, "Error on renaming file " + fullDestinationFileFullPath);
                 }
@@ -202,6 +210,7 @@ namespace IXVEVO.VELLANEX.Core
                 {
                     _FolderWatcher.EnableRaisingEvents = false;
                     _FolderWatcher.Created -= FolderWatcher_Created;
+                    _FolderWatcher.Renamed -= FolderWatcher_Created;
                 }
                 catch
                 {

@@ -117,11 +117,15 @@ namespace IXVEVO.VELLANEX.Helper
                         DeviceInfoData.cbSize = Convert.ToUInt32(Marshal.SizeOf(typeof(NativeMethods.SP_DEVINFO_DATA)));
                         if (NativeMethods.SetupDiCreateDeviceInfo(DeviceInfoSet, ClassName.ToString(), ref ClassGUID, null, IntPtr.Zero, NativeMethods.DICD_GENERATE_ID, ref DeviceInfoData) == true)
                         {
-                            IntPtr HardwareIdBufferPtr = Marshal.StringToHGlobalUni(FullHardwareID);
-                            // The byte count of the UTF-16 text, e.g. "ROOT\ABC" is 8 characters,
-                            // so 16 bytes.
-                            uint SizeInBytes = Convert.ToUInt32(Encoding.Unicode.GetByteCount(FullHardwareID));
-                            if (NativeMethods.SetupDiSetDeviceRegistryProperty(DeviceInfoSet, ref DeviceInfoData, NativeMethods.SPDRP_HARDWAREID, HardwareIdBufferPtr, SizeInBytes) == true)
+                            // The hardware ID is a multi-string: the ID, its null and the list's
+                            // closing null.
+                            IntPtr HardwareIdBufferPtr = Marshal.StringToHGlobalUni(FullHardwareID + "\0");
+                            // The byte count of the UTF-16 text with both nulls, e.g. "ROOT\ABC" is
+                            // 8 characters plus 2, so 20 bytes.
+                            uint SizeInBytes = Convert.ToUInt32(Encoding.Unicode.GetByteCount(FullHardwareID + "\0\0"));
+                            bool HardwareIdSet = NativeMethods.SetupDiSetDeviceRegistryProperty(DeviceInfoSet, ref DeviceInfoData, NativeMethods.SPDRP_HARDWAREID, HardwareIdBufferPtr, SizeInBytes);
+                            Marshal.FreeHGlobal(HardwareIdBufferPtr);
+                            if (HardwareIdSet == true)
                             {
                                 // Until DIF_REGISTERDEVICE succeeds the element exists only in
                                 // this info list. Update would then find no device with this
@@ -151,8 +155,7 @@ namespace IXVEVO.VELLANEX.Helper
 
         /// <summary>
         /// Installs the INF's driver on every present device whose hardware ID matches. A failed
-        /// UpdateDriverForPlugAndPlayDevices is only logged, and the method still returns EXIT_OK
-        /// or EXIT_REBOOT.
+        /// UpdateDriverForPlugAndPlayDevices is logged and returns EXIT_FAIL.
         /// </summary>
         public static uint Update(string INFfile, string HardwareID)
         {
@@ -196,6 +199,7 @@ namespace IXVEVO.VELLANEX.Helper
                        InfFile, InstallFlags, ref RebootRequired) == false)
                 {
                     HpLogger.Log.Verbose("UpdateDriverForPlugAndPlayDevice failed with error code: " + string.Format("{0}.", Marshal.GetLastWin32Error() ), LogEventID.VELLANEX_DEFAULT);
+                    return EXIT_FAIL;
                 }
                 else
                 {
@@ -631,7 +635,8 @@ namespace IXVEVO.VELLANEX.Helper
             {
                 if (Marshal.GetLastWin32Error() == NativeMethods.ERROR_INSUFFICIENT_BUFFER && RegType == NativeMethods.REG_MULTI_SZ)
                 {
-                    Buffer = new byte[Convert.ToInt32(RequiredSize) + 4];
+                    BufferSize = Convert.ToInt32(RequiredSize) + 4;
+                    Buffer = new byte[BufferSize];
                 }
                 else
                 {
@@ -676,17 +681,21 @@ namespace IXVEVO.VELLANEX.Helper
         }
 
         /// <summary>
-        /// The ID is used as a case-insensitive, unanchored regex. Backslashes are escaped, but
-        /// '*', '.' and other metacharacters keep their regex meaning. For example, "ven_8086*"
-        /// matches any ID containing "ven_808". A malformed pattern throws ArgumentException.
+        /// The ID must match the whole item, without regard to case. Only an ID with Wild set
+        /// treats its '*' as any run of characters; every other character is literal. For example,
+        /// "PCI\VEN_8086*" matches "PCI\VEN_8086&amp;DEV_1234", and "*PNP0A03" matches only itself.
         /// </summary>
         private static bool WildCardMatch(string Item, IdEntry MatchEntry)
         {
-            string match = (MatchEntry.String_).Replace("\\", "\\\\");
+            string match = Regex.Escape(MatchEntry.String_);
+            if (MatchEntry.Wild != null)
+            {
+                match = match.Replace("\\*", ".*");
+            }
           
             string input = Item.ToLower();
             match = match.ToLower();
-            return Regex.IsMatch(input, match);
+            return Regex.IsMatch(input, "^" + match + "$");
         }
 
         private static bool WildCardMatch(string[] Items, IdEntry MatchEntry)

@@ -8,8 +8,8 @@ namespace IXVEVO.VELLANEX.Helper
     internal static class DismHelper
     {
         /// <summary>
-        /// Throws with DISM's last error message on failure. A returned session must later be
-        /// passed to Shutdown.
+        /// Throws with DISM's last error message on failure, after shutting DISM down again if the
+        /// session could not be opened. A returned session must later be passed to Shutdown.
         /// </summary>
         internal static IntPtr Initialize()
         {
@@ -27,6 +27,7 @@ namespace IXVEVO.VELLANEX.Helper
             if (hr != 0)
             {
                 var lastErrMsg = GetLastErrMsg();
+                NativeMethods.DismShutdown();
                 throw new Exception($"DismOpenSession returned {hr:X}h \"{lastErrMsg}\"");
             }
             HpLogger.Log.TraceOut();

@@ -378,11 +378,20 @@ namespace IXVEVO.VELLANEX.Watcher
 
             if (newMember is OptionGroupItem optionItem)
             {
-                Dispose();
+                // The swap excludes a check running on another task, which holds the read lock.
+                _DataLock.EnterWriteLock();
+                try
+                {
+                    Dispose();
 
-                Options = optionItem.Options;
+                    Options = optionItem.Options;
 
-                WatchSelectedOption();
+                    WatchSelectedOption();
+                }
+                finally
+                {
+                    _DataLock.ExitWriteLock();
+                }
             }
         }
         public virtual bool CanMemberBeWatched()

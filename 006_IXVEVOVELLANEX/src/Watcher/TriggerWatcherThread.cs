@@ -82,7 +82,9 @@ namespace IXVEVO.VELLANEX.Watcher
 
                         // The checker event starts signaled, so the first wait returns immediately
                         // and only loops again. The first command therefore runs after one full
-                        // interval, not at start.
+                        // interval, not at start. The events of an earlier run are released first.
+                        _ThreadCheckerEvent?.Dispose();
+                        _ThreadCallerEvent?.Dispose();
                         _ThreadCheckerEvent = new ManualResetEvent(true);
                         _ThreadCallerEvent = new ManualResetEvent(false);
 
@@ -127,6 +129,8 @@ namespace IXVEVO.VELLANEX.Watcher
         {
             HpLogger.Log.TraceIn();
             _Running = false;
+            // A later Start with the earlier interval then starts the thread again.
+            _IntervalChecker = -1;
             HpLogger.Log.Verbose("Before Setting _ThreadStopEvent");
             _ThreadCheckerEvent?.Set();
            
@@ -155,8 +159,8 @@ namespace IXVEVO.VELLANEX.Watcher
                     HpLogger.Log.Verbose($"Going to sleep for {_IntervalChecker} ms");
 
                     // When the event is signaled, the loop resets it and re-reads the interval.
-                    // Only a timeout runs the command.
-                    if (_Running && _ThreadCheckerEvent.WaitOne(_IntervalChecker))
+                    // Only a timeout runs the command, and a stop skips the wait.
+                    if (!_Running || _ThreadCheckerEvent.WaitOne(_IntervalChecker))
                     {
                         //if we got here, it means that we pulsed event or signaled it or set it, resulting in a waked up thread
                         _ThreadCheckerEvent.Reset();
@@ -197,8 +201,9 @@ namespace IXVEVO.VELLANEX.Watcher
         protected abstract void ExecuteCommand();
 
         /// <summary>
-        /// Only the explicit Dispose path stops the thread and releases the events. The finalizer
-        /// path does nothing.
+        /// Only the explicit Dispose path stops the thread and releases the events, and only once
+        /// the worker has confirmed its exit; otherwise they are left to the collector. The
+        /// finalizer path does nothing.
         /// </summary>
         protected virtual void Dispose(bool disposing)
         {
@@ -207,8 +212,13 @@ namespace IXVEVO.VELLANEX.Watcher
 				// Stop Threads
                 Stop();
 
-                _ThreadCallerEvent?.Dispose();
-                _ThreadCheckerEvent?.Dispose();
+                if (_ThreadCallerEvent == null || _ThreadCallerEvent.WaitOne(0))
+                {
+                    _ThreadCallerEvent?.Dispose();
+                    _ThreadCheckerEvent?.Dispose();
+                    // A wake-up from WaitMore or WaitForever still pending then finds no event.
+                    _ThreadCheckerEvent = null;
+                }
             }
 
             // No unmanaged code to clean up...

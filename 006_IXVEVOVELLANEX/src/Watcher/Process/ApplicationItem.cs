@@ -59,7 +59,8 @@ namespace IXVEVO.VELLANEX.Watcher.Process
         protected bool _ShouldSendToastNotification = true;
         private uint _TimeToWaitForApplicationToRun_s = 5;
         /// <summary>
-        /// Manual reset: the event stays signalled until ShouldIgnoreDueToShutdown resets it.
+        /// Manual reset: the event stays signalled until ShouldIgnoreDueToShutdown or the next
+        /// session start resets it.
         /// </summary>
         private ManualResetEvent _SessionEndEvent = new ManualResetEvent(false);
         internal bool WaitForShutdownBeforeFix;
@@ -95,9 +96,11 @@ namespace IXVEVO.VELLANEX.Watcher.Process
             HpLogger.Log.TraceIn();
             try
             {
+                // A logoff signal that no stop consumed belongs to the ended session.
+                _SessionEndEvent.Reset();
                 Parent?.SetSrraWatchStatus();
 
-                if (Parent == null || Parent.Status != WatchedItemStatus.DontWatch)
+                if (Parent != null && Parent.Status != WatchedItemStatus.DontWatch)
                 {
                     HpLogger.Log.Verbose($"{Parent.Description}, status = {Parent.Status}, OnSessionStarted triggered",
                         LogEventID.VELLANEX_DEFAULT);
@@ -478,15 +481,15 @@ namespace IXVEVO.VELLANEX.Watcher.Process
         }
 
         /// <summary>
-        /// Only clears fields and detaches the session handlers. The handlers and watch-and-fix
-        /// methods check disposedValue and stop once it is set.
+        /// Releases the exit wait and its process handle before the delegate is dropped, and
+        /// detaches the session handlers. The handlers and watch-and-fix methods check
+        /// disposedValue and stop once it is set.
         /// </summary>
         protected override void Dispose(bool disposing)
         {
             if (!disposedValue)
             {
-                _WaitObject = IntPtr.Zero;
-                _WaitProcess = IntPtr.Zero;
+                CloseWaitHandle();
                 _ChangeDelegate = null;
                 _NotifyCallback = IntPtr.Zero;
                 disposedValue = true;
@@ -555,7 +558,7 @@ namespace IXVEVO.VELLANEX.Watcher.Process
                 Stopwatch waitStopwatch = new Stopwatch();
                 waitStopwatch.Start();
                 // The event is set by OnSessionEnded. It stays set until a stop handled here
-                // consumes it, and the reset readies it for the next session.
+                // consumes it or OnSessionStarted resets it for the new session.
                 if (_SessionEndEvent.WaitOne(60000))
                 {
                     _SessionEndEvent.Reset();
@@ -720,7 +723,7 @@ namespace IXVEVO.VELLANEX.Watcher.Process
                             uint delay = _TimeToWaitForApplicationToRun_s * (1000);
                             HpLogger.Log.Verbose($"Waiting {_TimeToWaitForApplicationToRun_s} seconds for the application to start by itself");
                             int processId;
-                            isRunning = !ImpersonationHelper.WaitForApplicationToRun(Name, out processId, delay);
+                            isRunning = ImpersonationHelper.WaitForApplicationToRun(Name, out processId, delay);
                             _CurrentProcessId = processId;
                         }
                     }

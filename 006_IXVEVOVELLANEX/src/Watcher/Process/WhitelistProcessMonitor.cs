@@ -540,7 +540,7 @@ namespace IXVEVO.VELLANEX.Watcher.Process
 
         public bool IsWhitelisted(Int32 processId)
         {
-            return m_whitelistedPIDs.ContainsKey(processId);
+            return m_whitelistedPIDs.TryGetValue(processId, out var item) && item.IsWhitelisted;
         }
 
         public bool IsProcessNameWhitelisted(String processName)
