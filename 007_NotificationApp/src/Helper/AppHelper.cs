@@ -41,7 +41,7 @@ namespace NotificationApp.Helper
             {
                 try
                 {
-                    var vellanexKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\DigitalPersona\DPPT\Plugins\Console");
+                    using var vellanexKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\DigitalPersona\DPPT\Plugins\Console");
                     // OpenSubKey returns null when the key is absent, so GetValue then throws; the
                     // catch turns that case into "not installed" rather than checking for null
                     // here.

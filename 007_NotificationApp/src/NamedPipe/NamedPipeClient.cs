@@ -27,12 +27,14 @@ namespace NotificationApp.NamedPipe
         public event CloseApp OnFinishNotificationApp;
 
         /// <summary>
-        /// Holds one pipe's client together with its own lock, so connect and stop on the same pipe
-        /// never overlap.
+        /// Holds one pipe's client and the handlers attached to it together with its own lock, so
+        /// connect and stop on the same pipe never overlap.
         /// </summary>
         private class Container
         {
             public NamedPipeClient Client;
+            public NamedPipeClient.MessageReceivedHandler MessageReceived;
+            public NamedPipeClient.DisconnectedEventHandler Disconnected;
             public Object Lock = new Object();
         }
 
@@ -85,11 +87,11 @@ namespace NotificationApp.NamedPipe
 
             if (pipeClient != null)
             {
-                pipeClient.MessageReceived -= (message) => OnMessageReceived(pipeClient, message);
-                pipeClient.DisconnectedEvent -= () => OnDisconnected(name);
+                pipeClient.MessageReceived -= container.MessageReceived;
+                pipeClient.DisconnectedEvent -= container.Disconnected;
             }
 
-            pipeClient = null;
+            container.Client = null;
         }
 
         /// <summary>
@@ -160,13 +162,16 @@ namespace NotificationApp.NamedPipe
         private void OnDisconnected(String name)
         {
             Logger.HpLogger.Log.Verbose("Service pipe " + name + " disconnected");
-            if (_connectedPipes.Contains(name))
+            lock (_connectedPipes)
             {
-                _connectedPipes.Remove(name);
-            }
-            if (_connectedPipes.Count == 0)
-            {
-                _PipeClosed?.Invoke();
+                if (_connectedPipes.Contains(name))
+                {
+                    _connectedPipes.Remove(name);
+                }
+                if (_connectedPipes.Count == 0)
+                {
+                    _PipeClosed?.Invoke();
+                }
             }
         }
 
@@ -178,26 +183,36 @@ namespace NotificationApp.NamedPipe
             // server accepts.
             container.Client = new NamedPipeClient(name);
             var pipeClient = container.Client;
+            var slot = container;
             pipeClient.IsPipe2 = isPipe2;
 
             // Handlers are attached before Start because Start begins reading as soon as the
             // server is verified. Each lambda captures this client, so a message handler knows
-            // which pipe it came from.
-            pipeClient.MessageReceived += (message) => OnMessageReceived(pipeClient, message);
-            pipeClient.DisconnectedEvent += () => OnDisconnected(name);
+            // which pipe it came from. They are kept in the container so that they can be detached.
+            // A disconnect empties the slot (unless it already holds a newer client), so the
+            // pipe's thread connects again.
+            container.MessageReceived = (message) => OnMessageReceived(pipeClient, message);
+            container.Disconnected = () => { Interlocked.CompareExchange(ref slot.Client, null, pipeClient); OnDisconnected(name); };
+            pipeClient.MessageReceived += container.MessageReceived;
+            pipeClient.DisconnectedEvent += container.Disconnected;
 
             bool connected = pipeClient.Start();
             if (!connected)
             {
-                pipeClient.MessageReceived -= (message) => OnMessageReceived(pipeClient, message);
-                pipeClient.DisconnectedEvent -= () => OnDisconnected(name);
+                // Detached first, so stopping the rejected pipe does not count as a disconnect.
+                pipeClient.MessageReceived -= container.MessageReceived;
+                pipeClient.DisconnectedEvent -= container.Disconnected;
+                pipeClient.Stop();
 
-                pipeClient = null;
+                container.Client = null;
             }
             else
             {
                 Logger.HpLogger.Log.Verbose("Service pipe connected");
-                _connectedPipes.Add(name);
+                lock (_connectedPipes)
+                {
+                    _connectedPipes.Add(name);
+                }
             }
         }
 
@@ -210,8 +225,10 @@ namespace NotificationApp.NamedPipe
         {
             if (msg.MessageType == NotificationAppMessageType.IgnoreOtherPipes)
             {
-                _Container1.Client.Ignore = true;
-                _Container2.Client.Ignore = true;
+                if (_Container1.Client != null)
+                    _Container1.Client.Ignore = true;
+                if (_Container2.Client != null)
+                    _Container2.Client.Ignore = true;
                 client.Ignore = false;
             }
         }
@@ -406,16 +423,17 @@ namespace NotificationApp.NamedPipe
         }
 
         /// <summary>
-        /// Pipe 1 is preferred. If both pipes are ignored, nothing is sent and the result is false.
+        /// Pipe 1 is preferred. If both pipes are ignored or empty, nothing is sent and the result is
+        /// false.
         /// </summary>
         bool SendWaitableMessage(String msg)
         {
             bool result = false;
-            if (_Container1.Client.Ignore == false)
+            if (_Container1.Client?.Ignore == false)
             {
                 result = SendWaitableMessage(msg, _Container1.Client);
             }
-            else if (_Container2.Client.Ignore == false)
+            else if (_Container2.Client?.Ignore == false)
             {
                 result = SendWaitableMessage(msg, _Container2.Client);
             }
@@ -732,7 +750,13 @@ namespace NotificationApp.NamedPipe
         /// </summary>
         private void EndReadCallBack(IAsyncResult result)
         {
-            int bytesRead = pipeClient.EndRead(result);
+            // A read that fails, e.g. because Stop disposed the stream, counts as end of stream.
+            int bytesRead = 0;
+            try
+            {
+                bytesRead = pipeClient.EndRead(result);
+            }
+            catch (Exception) { }
             if (bytesRead > 0)
             {
                 Info info = (Info)result.AsyncState;
@@ -750,7 +774,15 @@ namespace NotificationApp.NamedPipe
                     // Trailing NUL characters are removed before the text is parsed as XML.
                     string message = info.StringBuilder.ToString().TrimEnd('\0');
 
-                    OnMessageReceived(message);
+                    try
+                    {
+                        OnMessageReceived(message);
+                    }
+                    catch (Exception ex)
+                    {
+                        // A handler failure is only logged, so reading goes on with the next message.
+                        NotificationApp.Logger.HpLogger.Log.Exception(ex, "pipe name = " + this._name);
+                    }
                     info.Reset();
                     // Each message gets fresh state, so no text carries over into the next one.
                     BeginRead(new Info());
