@@ -113,7 +113,7 @@ namespace Security.Tests.Client
         public (int ExitCode, string Output, string Error) RunClient(string payload)
         {
             var payloadFile = _standIn.Write("payload.json", payload);
-            return Run(Exe("001_IXVEVOPlatformCertificateClient", "IXVEVO.PlatformCertificate.Client.exe"), payloadFile);
+            return Run(Exe("IXVEVO.PlatformCertificate.Client", "IXVEVO.PlatformCertificate.Client.exe"), payloadFile);
         }
 
         public (int ExitCode, string Output, string Error) Reg(params string[] args)
