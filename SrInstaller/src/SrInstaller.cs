@@ -141,9 +141,8 @@ namespace SrInstaller
         {
             // Loading as a data file and image resource maps the file only for resource lookup, so
             // none of its code runs and no DllMain is called.
-            var module = CAPI.LoadLibraryEx(GetType().Assembly.Location, IntPtr.Zero,
+            return CAPI.LoadLibraryEx(GetType().Assembly.Location, IntPtr.Zero,
                 CAPI.LoadLibraryFlags.LOAD_LIBRARY_AS_DATAFILE | CAPI.LoadLibraryFlags.LOAD_LIBRARY_AS_IMAGE_RESOURCE);
-            return module;
         }
 
         private void
@@ -280,7 +279,7 @@ namespace SrInstaller
         RestoreAgentExeFromOurResource(bool extractOnly = false)
         {
             const int IDR_AGENT = 100;
-            var       meth      = (string)nameof(RestoreAgentExeFromOurResource);
+            var       meth      = nameof(RestoreAgentExeFromOurResource);
 
             Log(meth + " 1");
             var module = LoadOurselvesAsResourceLib();
