@@ -36,7 +36,7 @@ namespace IXVEVO.PlatformCertificate.Util.Exceptions
             // Codes in this class are in the 6000 range, and every factory reports under the
             // CertificateAuthenticate area. OpCode and ManagementId are set by the initializer
             // after the base constructor has run, so that constructor sees neither.
-            return new CertificateValidationException(6001, CreateErrorInstanceMessage(ErrorCodes.SigningCertificateValidationFailed, detail))
+            return new CertificateValidationException((int)ErrorCodes.SigningCertificateValidationFailed, CreateErrorInstanceMessage(ErrorCodes.SigningCertificateValidationFailed, detail))
             {
                 OpCode = opCode,
                 ManagementId = PlatCertManagementId.CertificateAuthenticate
@@ -52,7 +52,7 @@ namespace IXVEVO.PlatformCertificate.Util.Exceptions
         {
             // Shares 6002 with the overload below; only the attached inner exception and the
             // message wording tell the two apart.
-            return new CertificateValidationException(6002, CreateErrorInstanceMessage(ErrorCodes.CertificateChainValidationFailed, detail))
+            return new CertificateValidationException((int)ErrorCodes.CertificateChainValidationFailed, CreateErrorInstanceMessage(ErrorCodes.CertificateChainValidationFailed, detail))
             {
                 OpCode = opCode,
                 ManagementId = PlatCertManagementId.CertificateAuthenticate
@@ -69,7 +69,7 @@ namespace IXVEVO.PlatformCertificate.Util.Exceptions
             // The text quotes only the innermost exception's message, while the full chain stays
             // reachable through InnerException.
             return new CertificateValidationException(
-                6002,
+                (int)ErrorCodes.CertificateChainValidationFailed,
                 CreateErrorInstanceMessage(ErrorCodes.CertificateChainValidationFailed, $"Certificate chain validation failed: {innerException.GetInnermostMessage()}"),
                 innerException)
             {
@@ -87,7 +87,7 @@ namespace IXVEVO.PlatformCertificate.Util.Exceptions
         {
             // The default op code points at CA registration, yet the area stays
             // CertificateAuthenticate like the other factories here.
-            return new CertificateValidationException(6003, CreateErrorInstanceMessage(ErrorCodes.CaCertificateSignatureValidationFailed, detail))
+            return new CertificateValidationException((int)ErrorCodes.CaCertificateSignatureValidationFailed, CreateErrorInstanceMessage(ErrorCodes.CaCertificateSignatureValidationFailed, detail))
             {
                 OpCode = opCode,
                 ManagementId = PlatCertManagementId.CertificateAuthenticate

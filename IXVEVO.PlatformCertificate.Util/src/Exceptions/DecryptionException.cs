@@ -36,7 +36,7 @@ namespace IXVEVO.PlatformCertificate.Util.Exceptions
             // Codes here are 5001 for decryption and 5002 for extraction, and both report under
             // the RecoverPlatCertIdentity area. The caller's detail is the whole message body,
             // with no prefix added.
-            return new DecryptionException(5001, CreateErrorInstanceMessage(ErrorCodes.DecryptionOperationFailed, detail))
+            return new DecryptionException((int)ErrorCodes.DecryptionOperationFailed, CreateErrorInstanceMessage(ErrorCodes.DecryptionOperationFailed, detail))
             {
                 OpCode = opCode,
                 ManagementId = PlatCertManagementId.RecoverPlatCertIdentity
@@ -52,7 +52,7 @@ namespace IXVEVO.PlatformCertificate.Util.Exceptions
         {
             // A fixed prefix goes before the innermost message, and the original exception is kept
             // as InnerException. Logs get a short reason while the full stack stays available.
-            return new DecryptionException(5001, CreateErrorInstanceMessage(ErrorCodes.DecryptionOperationFailed, $"Certificate bundle decryption operation: {inner.GetInnermostMessage()}"), inner)
+            return new DecryptionException((int)ErrorCodes.DecryptionOperationFailed, CreateErrorInstanceMessage(ErrorCodes.DecryptionOperationFailed, $"Certificate bundle decryption operation: {inner.GetInnermostMessage()}"), inner)
             {
                 OpCode = opCode,
                 ManagementId = PlatCertManagementId.RecoverPlatCertIdentity
@@ -68,7 +68,7 @@ namespace IXVEVO.PlatformCertificate.Util.Exceptions
         {
             // Extraction failures default to the payload-parsing op code rather than a decryption
             // one; pass opCode to report a different step.
-            return new DecryptionException(5002, CreateErrorInstanceMessage(ErrorCodes.DecompressionOperationFailed, detail))
+            return new DecryptionException((int)ErrorCodes.DecompressionOperationFailed, CreateErrorInstanceMessage(ErrorCodes.DecompressionOperationFailed, detail))
             {
                 OpCode = opCode,
                 ManagementId = PlatCertManagementId.RecoverPlatCertIdentity
@@ -84,7 +84,7 @@ namespace IXVEVO.PlatformCertificate.Util.Exceptions
         {
             // Same 5002 code, area and op code as the string overload; only the message source and
             // the attached exception differ.
-            return new DecryptionException(5002, CreateErrorInstanceMessage(ErrorCodes.DecompressionOperationFailed, $"Certificate package extraction operation: {inner.GetInnermostMessage()}"), inner)
+            return new DecryptionException((int)ErrorCodes.DecompressionOperationFailed, CreateErrorInstanceMessage(ErrorCodes.DecompressionOperationFailed, $"Certificate package extraction operation: {inner.GetInnermostMessage()}"), inner)
             {
                 OpCode = opCode,
                 ManagementId = PlatCertManagementId.RecoverPlatCertIdentity

@@ -37,7 +37,7 @@ namespace IXVEVO.PlatformCertificate.Util.Exceptions
             // parse failures further down reuse the same numbers and ErrorCodes but report under
             // RecoverPlatCertIdentity. The management area and op code are therefore the only
             // fields that tell a failed request from an unparseable response.
-            return new HttpException(4001, CreateErrorInstanceMessage(ErrorCodes.NonceRequestFailed, $"Nonce request failed: {inner.GetInnermostMessage()}"), inner)
+            return new HttpException((int)ErrorCodes.NonceRequestFailed, CreateErrorInstanceMessage(ErrorCodes.NonceRequestFailed, $"Nonce request failed: {inner.GetInnermostMessage()}"), inner)
             {
                 OpCode = opCode,
                 ManagementId = PlatCertManagementId.CertificateDownload
@@ -52,7 +52,7 @@ namespace IXVEVO.PlatformCertificate.Util.Exceptions
             InternalErrorOpCodes opCode = InternalErrorOpCodes.securityHttpFailureDemo)
         {
             // Detail is used verbatim as the message body; nothing is prepended.
-            return new HttpException(4001, CreateErrorInstanceMessage(ErrorCodes.NonceRequestFailed, detail))
+            return new HttpException((int)ErrorCodes.NonceRequestFailed, CreateErrorInstanceMessage(ErrorCodes.NonceRequestFailed, detail))
             {
                 OpCode = opCode,
                 ManagementId = PlatCertManagementId.CertificateDownload
@@ -68,7 +68,7 @@ namespace IXVEVO.PlatformCertificate.Util.Exceptions
         {
             // The fixed prefix makes a transport error read as a cert-auth failure without walking
             // the exception chain.
-            return new HttpException(4002, CreateErrorInstanceMessage(ErrorCodes.CertAuthRequestFailed, $"Cert auth request failed: {inner.GetInnermostMessage()}"), inner)
+            return new HttpException((int)ErrorCodes.CertAuthRequestFailed, CreateErrorInstanceMessage(ErrorCodes.CertAuthRequestFailed, $"Cert auth request failed: {inner.GetInnermostMessage()}"), inner)
             {
                 OpCode = opCode,
                 ManagementId = PlatCertManagementId.CertificateDownload
@@ -83,7 +83,7 @@ namespace IXVEVO.PlatformCertificate.Util.Exceptions
             InternalErrorOpCodes opCode = InternalErrorOpCodes.securityHttpDemoGeneralLog)
         {
             // Same code, area and op code as the overload above; only the message source differs.
-            return new HttpException(4002, CreateErrorInstanceMessage(ErrorCodes.CertAuthRequestFailed, detail))
+            return new HttpException((int)ErrorCodes.CertAuthRequestFailed, CreateErrorInstanceMessage(ErrorCodes.CertAuthRequestFailed, detail))
             {
                 OpCode = opCode,
                 ManagementId = PlatCertManagementId.CertificateDownload
@@ -99,7 +99,7 @@ namespace IXVEVO.PlatformCertificate.Util.Exceptions
         {
             // Reuses 4001 and ErrorCodes.NonceRequestFailed from the request path. The default op
             // code marks invalid returned JSON, and the area switches to RecoverPlatCertIdentity.
-            return new HttpException(4001, CreateErrorInstanceMessage(ErrorCodes.NonceRequestFailed, $"Failed to parse nonce response: {inner.GetInnermostMessage()}"), inner)
+            return new HttpException((int)ErrorCodes.NonceRequestFailed, CreateErrorInstanceMessage(ErrorCodes.NonceRequestFailed, $"Failed to parse nonce response: {inner.GetInnermostMessage()}"), inner)
             {
                 OpCode = opCode,
                 ManagementId = PlatCertManagementId.RecoverPlatCertIdentity
@@ -113,7 +113,7 @@ namespace IXVEVO.PlatformCertificate.Util.Exceptions
             string detail,
             InternalErrorOpCodes opCode = InternalErrorOpCodes.securityHttpInGetNonceInvalidReturnedJson)
         {
-            return new HttpException(4001, CreateErrorInstanceMessage(ErrorCodes.NonceRequestFailed, detail))
+            return new HttpException((int)ErrorCodes.NonceRequestFailed, CreateErrorInstanceMessage(ErrorCodes.NonceRequestFailed, detail))
             {
                 OpCode = opCode,
                 ManagementId = PlatCertManagementId.RecoverPlatCertIdentity
@@ -130,7 +130,7 @@ namespace IXVEVO.PlatformCertificate.Util.Exceptions
         {
             // The message comes from detail alone. The inner exception's text is not included and
             // is reachable only through InnerException.
-            return new HttpException(4001, CreateErrorInstanceMessage(ErrorCodes.NonceRequestFailed, detail), inner)
+            return new HttpException((int)ErrorCodes.NonceRequestFailed, CreateErrorInstanceMessage(ErrorCodes.NonceRequestFailed, detail), inner)
             {
                 OpCode = opCode,
                 ManagementId = PlatCertManagementId.RecoverPlatCertIdentity
@@ -146,7 +146,7 @@ namespace IXVEVO.PlatformCertificate.Util.Exceptions
         {
             // Mirrors the nonce parse path: 4002 as for the request failure, with the area
             // switched to RecoverPlatCertIdentity and a parse-specific default op code.
-            return new HttpException(4002, CreateErrorInstanceMessage(ErrorCodes.CertAuthRequestFailed, $"Failed to parse cert-auth response: {inner.GetInnermostMessage()}"), inner)
+            return new HttpException((int)ErrorCodes.CertAuthRequestFailed, CreateErrorInstanceMessage(ErrorCodes.CertAuthRequestFailed, $"Failed to parse cert-auth response: {inner.GetInnermostMessage()}"), inner)
             {
                 OpCode = opCode,
                 ManagementId = PlatCertManagementId.RecoverPlatCertIdentity
@@ -160,7 +160,7 @@ namespace IXVEVO.PlatformCertificate.Util.Exceptions
             string detail,
             InternalErrorOpCodes opCode = InternalErrorOpCodes.securityHttpDemoLogParseResponseError)
         {
-            return new HttpException(4002, CreateErrorInstanceMessage(ErrorCodes.CertAuthRequestFailed, detail))
+            return new HttpException((int)ErrorCodes.CertAuthRequestFailed, CreateErrorInstanceMessage(ErrorCodes.CertAuthRequestFailed, detail))
             {
                 OpCode = opCode,
                 ManagementId = PlatCertManagementId.RecoverPlatCertIdentity
@@ -177,7 +177,7 @@ namespace IXVEVO.PlatformCertificate.Util.Exceptions
         {
             // As with the nonce variant, detail replaces the inner exception's message in the
             // text, and the inner exception is only attached.
-            return new HttpException(4002, CreateErrorInstanceMessage(ErrorCodes.CertAuthRequestFailed, detail), inner)
+            return new HttpException((int)ErrorCodes.CertAuthRequestFailed, CreateErrorInstanceMessage(ErrorCodes.CertAuthRequestFailed, detail), inner)
             {
                 OpCode = opCode,
                 ManagementId = PlatCertManagementId.RecoverPlatCertIdentity

@@ -35,7 +35,7 @@ namespace IXVEVO.PlatformCertificate.Util.Exceptions
         {
             // 7003 is the only installation code raised here, under the InstallPlatformCertificate
             // area. The default op code reports a certificate write failure.
-            return new InstallationException(7003, CreateErrorInstanceMessage(ErrorCodes.CertificateProvisioningFailed, detail))
+            return new InstallationException((int)ErrorCodes.CertificateProvisioningFailed, CreateErrorInstanceMessage(ErrorCodes.CertificateProvisioningFailed, detail))
             {
                 OpCode = opCode,
                 ManagementId = PlatCertManagementId.InstallPlatformCertificate
@@ -51,7 +51,7 @@ namespace IXVEVO.PlatformCertificate.Util.Exceptions
         {
             // The message uses only the innermost exception's text after a fixed phrase. The
             // original exception is kept as InnerException, so the full stack remains available.
-            return new InstallationException(7003, CreateErrorInstanceMessage(ErrorCodes.CertificateProvisioningFailed, $"Certificate installation failed: {inner.GetInnermostMessage()}"), inner)
+            return new InstallationException((int)ErrorCodes.CertificateProvisioningFailed, CreateErrorInstanceMessage(ErrorCodes.CertificateProvisioningFailed, $"Certificate installation failed: {inner.GetInnermostMessage()}"), inner)
             {
                 OpCode = opCode,
                 ManagementId = PlatCertManagementId.InstallPlatformCertificate

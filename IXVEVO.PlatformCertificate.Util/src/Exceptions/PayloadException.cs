@@ -36,7 +36,7 @@ namespace IXVEVO.PlatformCertificate.Util.Exceptions
             // Every factory here prepends "Parsing SUS payload: " and uses 2010 under
             // RecoverPlatCertIdentity. The default op code is None, so callers must pass one for
             // the failure to carry a specific operation.
-            return new PayloadException(2010, CreateErrorInstanceMessage(ErrorCodes.SUSPayloadParsingFailed, $"Parsing SUS payload: {detail}"))
+            return new PayloadException((int)ErrorCodes.SUSPayloadParsingFailed, CreateErrorInstanceMessage(ErrorCodes.SUSPayloadParsingFailed, $"Parsing SUS payload: {detail}"))
             {
                 OpCode = opCode,
                 ManagementId = PlatCertManagementId.RecoverPlatCertIdentity
@@ -53,7 +53,7 @@ namespace IXVEVO.PlatformCertificate.Util.Exceptions
         {
             // Detail forms the text; the inner exception is attached, but its message is not added
             // to it.
-            return new PayloadException(2010, CreateErrorInstanceMessage(ErrorCodes.SUSPayloadParsingFailed, $"Parsing SUS payload: {detail}"), inner)
+            return new PayloadException((int)ErrorCodes.SUSPayloadParsingFailed, CreateErrorInstanceMessage(ErrorCodes.SUSPayloadParsingFailed, $"Parsing SUS payload: {detail}"), inner)
             {
                 OpCode = opCode,
                 ManagementId = PlatCertManagementId.RecoverPlatCertIdentity
@@ -69,7 +69,7 @@ namespace IXVEVO.PlatformCertificate.Util.Exceptions
         {
             // With no detail, the innermost message of the inner exception fills the text after
             // the fixed prefix.
-            return new PayloadException(2010, CreateErrorInstanceMessage(ErrorCodes.SUSPayloadParsingFailed, $"Parsing SUS payload: {inner.GetInnermostMessage()}"), inner)
+            return new PayloadException((int)ErrorCodes.SUSPayloadParsingFailed, CreateErrorInstanceMessage(ErrorCodes.SUSPayloadParsingFailed, $"Parsing SUS payload: {inner.GetInnermostMessage()}"), inner)
             {
                 OpCode = opCode,
                 ManagementId = PlatCertManagementId.RecoverPlatCertIdentity

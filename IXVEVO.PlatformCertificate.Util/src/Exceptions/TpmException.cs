@@ -33,7 +33,7 @@ namespace IXVEVO.PlatformCertificate.Util.Exceptions
         {
             // All TPM codes are in the 3000 range. Every factory except ActivateIdentityFailed
             // reports under the GW area.
-            return new TpmException(3001, CreateErrorInstanceMessage(ErrorCodes.PlatformCertificateUnavailable, "Failed to connect to TPM"))
+            return new TpmException((int)ErrorCodes.PlatformCertificateUnavailable, CreateErrorInstanceMessage(ErrorCodes.PlatformCertificateUnavailable, "Failed to connect to TPM"))
             {
                 OpCode = opCode,
                 ManagementId = PlatCertManagementId.GW
@@ -47,7 +47,7 @@ namespace IXVEVO.PlatformCertificate.Util.Exceptions
             Exception inner,
             InternalErrorOpCodes opCode = InternalErrorOpCodes.securityCreateTpmFailure)
         {
-            return new TpmException(3001, CreateErrorInstanceMessage(ErrorCodes.PlatformCertificateUnavailable, $"Failed to connect to TPM: {inner.GetInnermostMessage()}"), inner)
+            return new TpmException((int)ErrorCodes.PlatformCertificateUnavailable, CreateErrorInstanceMessage(ErrorCodes.PlatformCertificateUnavailable, $"Failed to connect to TPM: {inner.GetInnermostMessage()}"), inner)
             {
                 OpCode = opCode,
                 ManagementId = PlatCertManagementId.GW
@@ -62,7 +62,7 @@ namespace IXVEVO.PlatformCertificate.Util.Exceptions
         {
             // 3002 defaults to the missing-EK-certificate op code. The message is fixed, so no
             // detail from the chip is carried.
-            return new TpmException(3002, CreateErrorInstanceMessage(ErrorCodes.EkCertificateRetrievalFailed, "Failed to retrieve EK certificate from TPM"))
+            return new TpmException((int)ErrorCodes.EkCertificateRetrievalFailed, CreateErrorInstanceMessage(ErrorCodes.EkCertificateRetrievalFailed, "Failed to retrieve EK certificate from TPM"))
             {
                 OpCode = opCode,
                 ManagementId = PlatCertManagementId.GW
@@ -76,7 +76,7 @@ namespace IXVEVO.PlatformCertificate.Util.Exceptions
             Exception inner,
             InternalErrorOpCodes opCode = InternalErrorOpCodes.securityEkCertMissing)
         {
-            return new TpmException(3002, CreateErrorInstanceMessage(ErrorCodes.EkCertificateRetrievalFailed, $"Failed to retrieve EK certificate from TPM: {inner.GetInnermostMessage()}"), inner)
+            return new TpmException((int)ErrorCodes.EkCertificateRetrievalFailed, CreateErrorInstanceMessage(ErrorCodes.EkCertificateRetrievalFailed, $"Failed to retrieve EK certificate from TPM: {inner.GetInnermostMessage()}"), inner)
             {
                 OpCode = opCode,
                 ManagementId = PlatCertManagementId.GW
@@ -92,7 +92,7 @@ namespace IXVEVO.PlatformCertificate.Util.Exceptions
         {
             // The message is just the innermost exception's text, with no prefix. The TPM step
             // that failed is recorded only in the numeric code and the op code.
-            return new TpmException(3003, CreateErrorInstanceMessage(ErrorCodes.CertificateBundleUnavailable, inner.GetInnermostMessage()), inner)
+            return new TpmException((int)ErrorCodes.CertificateBundleUnavailable, CreateErrorInstanceMessage(ErrorCodes.CertificateBundleUnavailable, inner.GetInnermostMessage()), inner)
             {
                 OpCode = opCode,
                 ManagementId = PlatCertManagementId.GW
@@ -108,7 +108,7 @@ namespace IXVEVO.PlatformCertificate.Util.Exceptions
         {
             // Unlike the bare-message factories around it, this one prefixes the innermost
             // message, so the text itself names signature verification.
-            return new TpmException(3006, CreateErrorInstanceMessage(ErrorCodes.CertAuthResponseFailed, $"Failed to verify signature with TPM: {inner.GetInnermostMessage()}"), inner)
+            return new TpmException((int)ErrorCodes.CertAuthResponseFailed, CreateErrorInstanceMessage(ErrorCodes.CertAuthResponseFailed, $"Failed to verify signature with TPM: {inner.GetInnermostMessage()}"), inner)
             {
                 OpCode = opCode,
                 ManagementId = PlatCertManagementId.GW
@@ -124,7 +124,7 @@ namespace IXVEVO.PlatformCertificate.Util.Exceptions
         {
             // Same bare-message pattern as MakeCredentialFailed. The text alone does not say key
             // creation failed; rely on 3004 and the op code.
-            return new TpmException(3004, CreateErrorInstanceMessage(ErrorCodes.FailureInAddingSignatureToPayload, inner.GetInnermostMessage()), inner)
+            return new TpmException((int)ErrorCodes.FailureInAddingSignatureToPayload, CreateErrorInstanceMessage(ErrorCodes.FailureInAddingSignatureToPayload, inner.GetInnermostMessage()), inner)
             {
                 OpCode = opCode,
                 ManagementId = PlatCertManagementId.GW
@@ -140,7 +140,7 @@ namespace IXVEVO.PlatformCertificate.Util.Exceptions
         {
             // 3005 likewise carries only the innermost message; the op code identifies the signing
             // step.
-            return new TpmException(3005, CreateErrorInstanceMessage(ErrorCodes.P7bWriteFailed, inner.GetInnermostMessage()), inner)
+            return new TpmException((int)ErrorCodes.P7bWriteFailed, CreateErrorInstanceMessage(ErrorCodes.P7bWriteFailed, inner.GetInnermostMessage()), inner)
             {
                 OpCode = opCode,
                 ManagementId = PlatCertManagementId.GW
@@ -156,7 +156,7 @@ namespace IXVEVO.PlatformCertificate.Util.Exceptions
         {
             // This is the only TPM factory under the TPMIdentityRequest area rather than GW, so
             // reports show identity activation apart from other chip failures.
-            return new TpmException(3007, CreateErrorInstanceMessage(ErrorCodes.TpmActivationFailed, inner.GetInnermostMessage()), inner)
+            return new TpmException((int)ErrorCodes.TpmActivationFailed, CreateErrorInstanceMessage(ErrorCodes.TpmActivationFailed, inner.GetInnermostMessage()), inner)
             {
                 OpCode = opCode,
                 ManagementId = PlatCertManagementId.TPMIdentityRequest
@@ -172,7 +172,7 @@ namespace IXVEVO.PlatformCertificate.Util.Exceptions
             // Shares 3001, the ErrorCodes value and the default op code with ConnectionFailed.
             // Only the message text separates a chip that was never created from one that failed
             // to connect.
-            return new TpmException(3001, CreateErrorInstanceMessage(
+            return new TpmException((int)ErrorCodes.PlatformCertificateUnavailable, CreateErrorInstanceMessage(
                 ErrorCodes.PlatformCertificateUnavailable,
                 "TPM is not initialized. Call CreateTpm() before use"))
             {
