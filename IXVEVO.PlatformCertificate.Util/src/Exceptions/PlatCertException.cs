@@ -1,5 +1,4 @@
 using System;
-using IXVEVO.PlatformCertificate.Logging.Abstractions;
 using IXVEVO.PlatformCertificate.Registry.Constants;
 
 namespace IXVEVO.PlatformCertificate.Util.Exceptions
@@ -40,13 +39,13 @@ namespace IXVEVO.PlatformCertificate.Util.Exceptions
         /// 9999 is passed through unchanged as the error code, and with a message given, the
         /// catalog is not consulted.
         /// </summary>
-        public PlatCertException(string message) : this(9999, message) { }
+        public PlatCertException(string message) : this((int)ErrorCodes.UnknownError, message) { }
 
         /// <summary>
         /// Internal failure operation code aligned with InternalErrorOpCodes enumeration.
         /// </summary>
         /// <value>
-        /// Numeric code indicating the internal operation that failed (e.g., _95 for pipeline step failure).
+        /// Numeric code indicating the internal operation that failed (e.g., PipelineStepFailureOperation for pipeline step failure).
         /// </value>
         public InternalErrorOpCodes OpCode { get; set; } = InternalErrorOpCodes.NoOp;
 
@@ -65,7 +64,7 @@ namespace IXVEVO.PlatformCertificate.Util.Exceptions
         /// </summary>
         /// <param name="errorCode">Entry from ErrorCodes enum from IXVEVO.PlatformCertificate.Registry.Constants</param>
         /// <param name="message">Optional human readable exception (showstopper) in context of scenario, typically internal catch clause provides this while also constructing a more narrative cluster of instances serialized to json and enabling retrieval from SDK or native DLL caller.</param>
-        public PlatCertException(int errorCode, string? message = null) : base(message ?? IXVEVO.PlatformCertificate.Registry.Constants.ErrorCatalog.GetMessage((ErrorCodes)errorCode)) { ErrorCode = errorCode; }
+        public PlatCertException(int errorCode, string? message = null) : base(message ?? ErrorCatalog.GetMessage((ErrorCodes)errorCode)) { ErrorCode = errorCode; }
 
         /// <summary>
         /// Initializes a new instance of the <see cref="PlatCertException"/> class
