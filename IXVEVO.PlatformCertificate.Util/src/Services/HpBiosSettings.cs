@@ -119,13 +119,13 @@ namespace IXVEVO.PlatformCertificate.Util.Services
                 using var results = searcher.Get();
 
                 // Retrieve the value from the first matching result
-                foreach (ManagementObject MBSO in results.Cast<ManagementObject>())
+                foreach (ManagementObject biosSetting in results.Cast<ManagementObject>())
                 {
                     // Each object is disposed as it is visited, including the one whose value is
                     // returned.
-                    using (MBSO)
+                    using (biosSetting)
                     {
-                        var value = MBSO["Value"]?.ToString();
+                        var value = biosSetting["Value"]?.ToString();
 
                         // A match whose value is null, empty or whitespace is skipped so that a
                         // later match can still supply the value; if none does, the
