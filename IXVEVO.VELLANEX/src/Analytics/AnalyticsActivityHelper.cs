@@ -88,7 +88,7 @@ namespace IXVEVO.VELLANEX.Analytics
         /// </summary>
         private static bool SendEvent<T>(T dataClass, params string[] optionalParameters) where T : SureRunActivityDataClass
         {
-            (dataClass as SureRunBaseDataClass)?.SetParameters(optionalParameters);
+            dataClass?.SetParameters(optionalParameters);
             // Returns false, rather than throwing, when no helper instance is set; the result is
             // true only when the helper reports that delivery succeeded.
             return analyticsHelper?.SendEvent(dataClass)??false;
@@ -99,7 +99,7 @@ namespace IXVEVO.VELLANEX.Analytics
         /// </summary>
         private static void SendEventAsync<T>(T dataClass, params string[] optionalParameters) where T : SureRunActivityDataClass
         {
-            (dataClass as SureRunBaseDataClass)?.SetParameters(optionalParameters);
+            dataClass?.SetParameters(optionalParameters);
             // Fire-and-forget: the caller gets no delivery result, and a missing helper makes this
             // a silent no-op.
             analyticsHelper?.SendEventAsync(dataClass);

@@ -1,5 +1,6 @@
 using IXVEVO.VELLANEX.Analytics.DataClasses;
 using IXVEVO.VELLANEX.Analytics.DataClasses.Enums;
+using IXVEVO.VELLANEX.Analytics.DataClasses.Resources;
 using IXVEVO.VELLANEX.Util;
 
 namespace IXVEVO.VELLANEX.Analytics
@@ -21,7 +22,7 @@ namespace IXVEVO.VELLANEX.Analytics
         {
             // A static constructor guarantees the helper exists before any Send call, even on the
             // first call from several threads.
-            analyticsHelper = new AnalyticsHelper<IXVEVO.VELLANEX.Analytics.DataClasses.SureRunComplianceDataClass>();
+            analyticsHelper = new AnalyticsHelper<SureRunComplianceDataClass>();
         }
 
         /// <summary>
@@ -32,10 +33,10 @@ namespace IXVEVO.VELLANEX.Analytics
         {
             // DateTime is local time (DateTime.Now), not UTC. Up to four optional parameters fill
             // Parameter1..Parameter4. Extra parameters are dropped.
-            return SendEvent(new IXVEVO.VELLANEX.Analytics.DataClasses.SureRunComplianceDataClass
+            return SendEvent(new SureRunComplianceDataClass
             {
                 DateTime = System.DateTime.Now,
-                Type = IXVEVO.VELLANEX.Analytics.DataClasses.Resources.SureRunComplianceDataClassTypes.Application,
+                Type = SureRunComplianceDataClassTypes.Application,
                 Name = eventType.ToAnalyticsDisplayName(),
                 Level = eventType.GetAnalyticsLogLevel()
             }, optionalParameters);
@@ -47,10 +48,10 @@ namespace IXVEVO.VELLANEX.Analytics
         /// </summary>
         public static bool SendAntiVirusEvent(SureRunComplianceStateTypes eventType, params string[] optionalParameters)
         {
-            return SendEvent(new IXVEVO.VELLANEX.Analytics.DataClasses.SureRunComplianceDataClass
+            return SendEvent(new SureRunComplianceDataClass
             {
                 DateTime = System.DateTime.Now,
-                Type = IXVEVO.VELLANEX.Analytics.DataClasses.Resources.SureRunComplianceDataClassTypes.Antivirus,
+                Type = SureRunComplianceDataClassTypes.Antivirus,
                 Name = eventType.ToAnalyticsDisplayName(),
                 Level = eventType.GetAnalyticsLogLevel()
             }, optionalParameters);
@@ -62,10 +63,10 @@ namespace IXVEVO.VELLANEX.Analytics
         /// </summary>
         public static bool SendFirewallEvent(SureRunComplianceStateTypes eventType, params string[] optionalParameters)
         {
-            return SendEvent(new IXVEVO.VELLANEX.Analytics.DataClasses.SureRunComplianceDataClass
+            return SendEvent(new SureRunComplianceDataClass
             {
                 DateTime = System.DateTime.Now,
-                Type = IXVEVO.VELLANEX.Analytics.DataClasses.Resources.SureRunComplianceDataClassTypes.Firewall,
+                Type = SureRunComplianceDataClassTypes.Firewall,
                 Name = eventType.ToAnalyticsDisplayName(),
                 Level = eventType.GetAnalyticsLogLevel()
             }, optionalParameters);
@@ -77,10 +78,10 @@ namespace IXVEVO.VELLANEX.Analytics
         /// </summary>
         public static bool SendDEPEvent(SureRunComplianceStateTypes eventType, params string[] optionalParameters)
         {
-            return SendEvent(new IXVEVO.VELLANEX.Analytics.DataClasses.SureRunComplianceDataClass
+            return SendEvent(new SureRunComplianceDataClass
             {
                 DateTime = System.DateTime.Now,
-                Type = IXVEVO.VELLANEX.Analytics.DataClasses.Resources.SureRunComplianceDataClassTypes.DEP,
+                Type = SureRunComplianceDataClassTypes.DEP,
                 Name = eventType.ToAnalyticsDisplayName(),
                 Level = eventType.GetAnalyticsLogLevel()
             }, optionalParameters);
@@ -92,10 +93,10 @@ namespace IXVEVO.VELLANEX.Analytics
         /// </summary>
         public static bool SendDirectoryEvent(SureRunComplianceStateTypes eventType, params string[] optionalParameters)
         {
-            return SendEvent(new IXVEVO.VELLANEX.Analytics.DataClasses.SureRunComplianceDataClass
+            return SendEvent(new SureRunComplianceDataClass
             {
                 DateTime = System.DateTime.Now,
-                Type = IXVEVO.VELLANEX.Analytics.DataClasses.Resources.SureRunComplianceDataClassTypes.Directory,
+                Type = SureRunComplianceDataClassTypes.Directory,
                 Name = eventType.ToAnalyticsDisplayName(),
                 Level = eventType.GetAnalyticsLogLevel()
             }, optionalParameters);
@@ -106,10 +107,10 @@ namespace IXVEVO.VELLANEX.Analytics
         /// </summary>
         public static bool SendRegistryEvent(SureRunComplianceStateTypes eventType, params string[] optionalParameters)
         {
-            return SendEvent(new IXVEVO.VELLANEX.Analytics.DataClasses.SureRunComplianceDataClass
+            return SendEvent(new SureRunComplianceDataClass
             {
                 DateTime = System.DateTime.Now,
-                Type = IXVEVO.VELLANEX.Analytics.DataClasses.Resources.SureRunComplianceDataClassTypes.Registry,
+                Type = SureRunComplianceDataClassTypes.Registry,
                 Name = eventType.ToAnalyticsDisplayName(),
                 Level = eventType.GetAnalyticsLogLevel()
             }, optionalParameters);
@@ -121,10 +122,10 @@ namespace IXVEVO.VELLANEX.Analytics
         /// </summary>
         public static bool SendRegistryGroupEvent(SureRunComplianceStateTypes eventType, params string[] optionalParameters)
         {
-            return SendEvent(new IXVEVO.VELLANEX.Analytics.DataClasses.SureRunComplianceDataClass
+            return SendEvent(new SureRunComplianceDataClass
             {
                 DateTime = System.DateTime.Now,
-                Type = IXVEVO.VELLANEX.Analytics.DataClasses.Resources.SureRunComplianceDataClassTypes.RegistryGroup,
+                Type = SureRunComplianceDataClassTypes.RegistryGroup,
                 Name = eventType.ToAnalyticsDisplayName(),
                 Level = eventType.GetAnalyticsLogLevel()
             }, optionalParameters);
@@ -135,10 +136,10 @@ namespace IXVEVO.VELLANEX.Analytics
         /// </summary>
         public static bool SendUserAccountEvent(SureRunComplianceStateTypes eventType, params string[] optionalParameters)
         {
-            return SendEvent(new IXVEVO.VELLANEX.Analytics.DataClasses.SureRunComplianceDataClass
+            return SendEvent(new SureRunComplianceDataClass
             {
                 DateTime = System.DateTime.Now,
-                Type = IXVEVO.VELLANEX.Analytics.DataClasses.Resources.SureRunComplianceDataClassTypes.UserAccounts,
+                Type = SureRunComplianceDataClassTypes.UserAccounts,
                 Name = eventType.ToAnalyticsDisplayName(),
                 Level = eventType.GetAnalyticsLogLevel()
             }, optionalParameters);
@@ -149,10 +150,10 @@ namespace IXVEVO.VELLANEX.Analytics
         /// </summary>
         public static bool SendBiosSettingsEvent(SureRunComplianceStateTypes eventType, params string[] optionalParameters)
         {
-            return SendEvent(new IXVEVO.VELLANEX.Analytics.DataClasses.SureRunComplianceDataClass
+            return SendEvent(new SureRunComplianceDataClass
             {
                 DateTime = System.DateTime.Now,
-                Type = IXVEVO.VELLANEX.Analytics.DataClasses.Resources.SureRunComplianceDataClassTypes.BiosSettings,
+                Type = SureRunComplianceDataClassTypes.BiosSettings,
                 Name = eventType.ToAnalyticsDisplayName(),
                 Level = eventType.GetAnalyticsLogLevel()
             }, optionalParameters);
@@ -164,10 +165,10 @@ namespace IXVEVO.VELLANEX.Analytics
         /// </summary>
         public static bool SendServiceEvents(SureRunComplianceStateTypes eventType, params string[] optionalParameters)
         {
-            return SendEvent(new IXVEVO.VELLANEX.Analytics.DataClasses.SureRunComplianceDataClass
+            return SendEvent(new SureRunComplianceDataClass
             {
                 DateTime = System.DateTime.Now,
-                Type = IXVEVO.VELLANEX.Analytics.DataClasses.Resources.SureRunComplianceDataClassTypes.Service,
+                Type = SureRunComplianceDataClassTypes.Service,
                 Name = eventType.ToAnalyticsDisplayName(),
                 Level = eventType.GetAnalyticsLogLevel()
             }, optionalParameters);
@@ -181,10 +182,10 @@ namespace IXVEVO.VELLANEX.Analytics
         {
             // The timestamp is taken here, on the caller's thread, so it records when the event
             // was raised, not when it was sent.
-            SendEventAsync(new IXVEVO.VELLANEX.Analytics.DataClasses.SureRunComplianceDataClass
+            SendEventAsync(new SureRunComplianceDataClass
             {
                 DateTime = System.DateTime.Now,
-                Type = IXVEVO.VELLANEX.Analytics.DataClasses.Resources.SureRunComplianceDataClassTypes.Application,
+                Type = SureRunComplianceDataClassTypes.Application,
                 Name = eventType.ToAnalyticsDisplayName(),
                 Level = eventType.GetAnalyticsLogLevel()
             }, optionalParameters);
@@ -195,10 +196,10 @@ namespace IXVEVO.VELLANEX.Analytics
         /// </summary>
         public static void SendAntiVirusEventAsync(SureRunComplianceStateTypes eventType, params string[] optionalParameters)
         {
-            SendEventAsync(new IXVEVO.VELLANEX.Analytics.DataClasses.SureRunComplianceDataClass
+            SendEventAsync(new SureRunComplianceDataClass
             {
                 DateTime = System.DateTime.Now,
-                Type = IXVEVO.VELLANEX.Analytics.DataClasses.Resources.SureRunComplianceDataClassTypes.Antivirus,
+                Type = SureRunComplianceDataClassTypes.Antivirus,
                 Name = eventType.ToAnalyticsDisplayName(),
                 Level = eventType.GetAnalyticsLogLevel()
             }, optionalParameters);
@@ -209,10 +210,10 @@ namespace IXVEVO.VELLANEX.Analytics
         /// </summary>
         public static void SendFirewallEventAsync(SureRunComplianceStateTypes eventType, params string[] optionalParameters)
         {
-            SendEventAsync(new IXVEVO.VELLANEX.Analytics.DataClasses.SureRunComplianceDataClass
+            SendEventAsync(new SureRunComplianceDataClass
             {
                 DateTime = System.DateTime.Now,
-                Type = IXVEVO.VELLANEX.Analytics.DataClasses.Resources.SureRunComplianceDataClassTypes.Firewall,
+                Type = SureRunComplianceDataClassTypes.Firewall,
                 Name = eventType.ToAnalyticsDisplayName(),
                 Level = eventType.GetAnalyticsLogLevel()
             }, optionalParameters);
@@ -223,10 +224,10 @@ namespace IXVEVO.VELLANEX.Analytics
         /// </summary>
         public static void SendDEPEventAsync(SureRunComplianceStateTypes eventType, params string[] optionalParameters)
         {
-            SendEventAsync(new IXVEVO.VELLANEX.Analytics.DataClasses.SureRunComplianceDataClass
+            SendEventAsync(new SureRunComplianceDataClass
             {
                 DateTime = System.DateTime.Now,
-                Type = IXVEVO.VELLANEX.Analytics.DataClasses.Resources.SureRunComplianceDataClassTypes.DEP,
+                Type = SureRunComplianceDataClassTypes.DEP,
                 Name = eventType.ToAnalyticsDisplayName(),
                 Level = eventType.GetAnalyticsLogLevel()
             }, optionalParameters);
@@ -237,10 +238,10 @@ namespace IXVEVO.VELLANEX.Analytics
         /// </summary>
         public static void SendDirectoryEventAsync(SureRunComplianceStateTypes eventType, params string[] optionalParameters)
         {
-            SendEventAsync(new IXVEVO.VELLANEX.Analytics.DataClasses.SureRunComplianceDataClass
+            SendEventAsync(new SureRunComplianceDataClass
             {
                 DateTime = System.DateTime.Now,
-                Type = IXVEVO.VELLANEX.Analytics.DataClasses.Resources.SureRunComplianceDataClassTypes.Directory,
+                Type = SureRunComplianceDataClassTypes.Directory,
                 Name = eventType.ToAnalyticsDisplayName(),
                 Level = eventType.GetAnalyticsLogLevel()
             }, optionalParameters);
@@ -251,10 +252,10 @@ namespace IXVEVO.VELLANEX.Analytics
         /// </summary>
         public static void SendRegistryEventAsync(SureRunComplianceStateTypes eventType, params string[] optionalParameters)
         {
-            SendEventAsync(new IXVEVO.VELLANEX.Analytics.DataClasses.SureRunComplianceDataClass
+            SendEventAsync(new SureRunComplianceDataClass
             {
                 DateTime = System.DateTime.Now,
-                Type = IXVEVO.VELLANEX.Analytics.DataClasses.Resources.SureRunComplianceDataClassTypes.Registry,
+                Type = SureRunComplianceDataClassTypes.Registry,
                 Name = eventType.ToAnalyticsDisplayName(),
                 Level = eventType.GetAnalyticsLogLevel()
             }, optionalParameters);
@@ -265,10 +266,10 @@ namespace IXVEVO.VELLANEX.Analytics
         /// </summary>
         public static void SendRegistryGroupEventAsync(SureRunComplianceStateTypes eventType, params string[] optionalParameters)
         {
-            SendEventAsync(new IXVEVO.VELLANEX.Analytics.DataClasses.SureRunComplianceDataClass
+            SendEventAsync(new SureRunComplianceDataClass
             {
                 DateTime = System.DateTime.Now,
-                Type = IXVEVO.VELLANEX.Analytics.DataClasses.Resources.SureRunComplianceDataClassTypes.RegistryGroup,
+                Type = SureRunComplianceDataClassTypes.RegistryGroup,
                 Name = eventType.ToAnalyticsDisplayName(),
                 Level = eventType.GetAnalyticsLogLevel()
             }, optionalParameters);
@@ -279,10 +280,10 @@ namespace IXVEVO.VELLANEX.Analytics
         /// </summary>
         public static void SendUserAccountEventAsync(SureRunComplianceStateTypes eventType, params string[] optionalParameters)
         {
-            SendEventAsync(new IXVEVO.VELLANEX.Analytics.DataClasses.SureRunComplianceDataClass
+            SendEventAsync(new SureRunComplianceDataClass
             {
                 DateTime = System.DateTime.Now,
-                Type = IXVEVO.VELLANEX.Analytics.DataClasses.Resources.SureRunComplianceDataClassTypes.UserAccounts,
+                Type = SureRunComplianceDataClassTypes.UserAccounts,
                 Name = eventType.ToAnalyticsDisplayName(),
                 Level = eventType.GetAnalyticsLogLevel()
             }, optionalParameters);
@@ -293,10 +294,10 @@ namespace IXVEVO.VELLANEX.Analytics
         /// </summary>
         public static void SendBiosSettingsEventAsync(SureRunComplianceStateTypes eventType, params string[] optionalParameters)
         {
-            SendEventAsync(new IXVEVO.VELLANEX.Analytics.DataClasses.SureRunComplianceDataClass
+            SendEventAsync(new SureRunComplianceDataClass
             {
                 DateTime = System.DateTime.Now,
-                Type = IXVEVO.VELLANEX.Analytics.DataClasses.Resources.SureRunComplianceDataClassTypes.BiosSettings,
+                Type = SureRunComplianceDataClassTypes.BiosSettings,
                 Name = eventType.ToAnalyticsDisplayName(),
                 Level = eventType.GetAnalyticsLogLevel()
             }, optionalParameters);
@@ -307,10 +308,10 @@ namespace IXVEVO.VELLANEX.Analytics
         /// </summary>
         public static void SendServiceEventsAsync(SureRunComplianceStateTypes eventType, params string[] optionalParameters)
         {
-            SendEventAsync(new IXVEVO.VELLANEX.Analytics.DataClasses.SureRunComplianceDataClass
+            SendEventAsync(new SureRunComplianceDataClass
             {
                 DateTime = System.DateTime.Now,
-                Type = IXVEVO.VELLANEX.Analytics.DataClasses.Resources.SureRunComplianceDataClassTypes.Service,
+                Type = SureRunComplianceDataClassTypes.Service,
                 Name = eventType.ToAnalyticsDisplayName(),
                 Level = eventType.GetAnalyticsLogLevel()
             }, optionalParameters);

@@ -1,3 +1,4 @@
+using IXVEVO.Analytics.Emitters;
 using IXVEVO.VELLANEX.Analytics.DataClasses;
 using IXVEVO.VELLANEX.Logger;
 using IXVEVO.VELLANEX.Util;
@@ -47,7 +48,7 @@ namespace IXVEVO.VELLANEX.Analytics
                     // A null core gives a null result, which is not Success, so the call returns
                     // false.
                     var result = analyticsCore?.Send(dataClass);
-                    if (result != IXVEVO.Analytics.Emitters.AnalyticsResult.Success)
+                    if (result != AnalyticsResult.Success)
                     {
                         retValue = false;
                     }
@@ -96,7 +97,7 @@ namespace IXVEVO.VELLANEX.Analytics
                 analyticsCore = new AnalyticsCore(dataClass.GetDataClassId(), loggingEnabled);
                 var registerResult = analyticsCore.RegisterDataClass(dataClass);
 
-                if (registerResult == IXVEVO.Analytics.Emitters.AnalyticsResult.Success)
+                if (registerResult == AnalyticsResult.Success)
                 {
                     // A successful registration turns logging back on after an earlier failed
                     // attempt.

@@ -41,7 +41,7 @@ namespace IXVEVO.VELLANEX.Analytics.DataClasses
                         break;
 
                     var maxSize = GetMemberMaxSize(propertyInfo);
-                    Setparameter(propertyInfo, parameters[i], maxSize);
+                    SetParameter(propertyInfo, parameters[i], maxSize);
                 }
             }
             catch (Exception e)
@@ -50,7 +50,7 @@ namespace IXVEVO.VELLANEX.Analytics.DataClasses
             }
         }
 
-        private void Setparameter(PropertyInfo propertyInfo, string value, int maxSize)
+        private void SetParameter(PropertyInfo propertyInfo, string value, int maxSize)
         {
             // Keeps the first 10 characters, then "...", then the tail. For a size of 64 the tail
             // is 51 characters, so 10 + 3 + 51 = 64.
@@ -101,9 +101,8 @@ namespace IXVEVO.VELLANEX.Analytics.DataClasses
         protected string GetProperty(Type type, string property)
         {
             var info = type.GetCustomAttributes(typeof(DataClassInfo), true)?.FirstOrDefault() as DataClassInfo;
-            var name = info.GetType().GetProperty(property);
-            var nameValue = (string)name.GetValue(info);
-            return nameValue;
+            var propertyInfo = info.GetType().GetProperty(property);
+            return (string)propertyInfo.GetValue(info);
         }
     }
 }
