@@ -132,14 +132,14 @@ namespace IXVEVO.VELLANEX.Bios
                             }
                             else
                             {
-                                int iRetVal1 = Marshal.GetLastWin32Error();
-                                HpLogger.Log.Verbose(String.Format("AdjustTokenPrivileges() failed with error {0}.", iRetVal1));
+                                int iRetVal = Marshal.GetLastWin32Error();
+                                HpLogger.Log.Verbose(String.Format("AdjustTokenPrivileges() failed with error {0}.", iRetVal));
                             }
                         }
                         else
                         {
-                            int iRetVal2 = Marshal.GetLastWin32Error();
-                            HpLogger.Log.Verbose(String.Format("LookupPrivilegeValue() failed with error {0}.", iRetVal2));
+                            int iRetVal = Marshal.GetLastWin32Error();
+                            HpLogger.Log.Verbose(String.Format("LookupPrivilegeValue() failed with error {0}.", iRetVal));
                         }
                     }
                     else
@@ -303,7 +303,7 @@ namespace IXVEVO.VELLANEX.Bios
 
                             // The name comparison is ordinal and case-sensitive. The GUID
                             // comparison above ignores case.
-                            if (String.Compare(System.Text.Encoding.Unicode.GetString(andThisAuthName), sName, false) == 0)
+                            if (String.Compare(Encoding.Unicode.GetString(andThisAuthName), sName, false) == 0)
                             {
                                 HpLogger.Log.Verbose("Confirmed this is definitely our cert because the name of the auth var (" + sName + ") matches too, along with GUID, above");
 
@@ -377,8 +377,8 @@ namespace IXVEVO.VELLANEX.Bios
             if (String.Compare(sCN, SURERUN_CERT_COMMON_NAME, false) == 0) // case-sensitive
             {
                 X509Chain chain = new X509Chain();
-                EmbeddedResourceReader intermedetaCertResource = new EmbeddedResourceReader(Global.TechPulseAuthVarIntermediateCertResourceName);
-                byte[] abyIntermediateCert = intermedetaCertResource.ResourceData;
+                EmbeddedResourceReader intermediateCertResource = new EmbeddedResourceReader(Global.TechPulseAuthVarIntermediateCertResourceName);
+                byte[] abyIntermediateCert = intermediateCertResource.ResourceData;
 
                 EmbeddedResourceReader rootCertResource = new EmbeddedResourceReader(Global.TechPulseAuthVarRootCertResourceName);
                 byte[] abyRootCert = rootCertResource.ResourceData;
@@ -612,11 +612,11 @@ namespace IXVEVO.VELLANEX.Bios
                 }
                 
                 // Make sure the content is what we think it should be...
-                int iCountOfDelimiters = sBase64EncodedValue.Split(';').Length;
+                int iCountOfFields = sBase64EncodedValue.Split(';').Length;
                 // Split returns the number of fields, which is the number of delimiters plus one.
                 // At least six fields means at least five semicolons once the trailing one is
                 // gone.
-                if (iCountOfDelimiters >= 6)
+                if (iCountOfFields >= 6)
                 {
                     // We want everything up to and including the last semicolon - that is our return value
                     int iLastDelimIndex = sBase64EncodedValue.LastIndexOf(';');
@@ -648,7 +648,7 @@ namespace IXVEVO.VELLANEX.Bios
                 }
                 else
                 {
-                    HpLogger.Log.Verbose(string.Format("Auth var must contain at least six components, but only contains {0}.  Full value: '{1}'", iCountOfDelimiters, sBase64EncodedValue));
+                    HpLogger.Log.Verbose(string.Format("Auth var must contain at least six components, but only contains {0}.  Full value: '{1}'", iCountOfFields, sBase64EncodedValue));
                     bStatus = false;
                 }
             }
@@ -701,11 +701,10 @@ namespace IXVEVO.VELLANEX.Bios
             {
                 try
                 {
-                    object sSHA256 = "SHA256";
                     // With the "SHA256" name, VerifyData hashes the data with SHA-256 and checks a
                     // PKCS#1 v1.5 signature. A malformed signature returns false or throws, and
                     // both lead to false.
-                    bValid = rsaAuthVar.VerifyData(abyDataToVerify, sSHA256, abySignature);
+                    bValid = rsaAuthVar.VerifyData(abyDataToVerify, "SHA256", abySignature);
                 }
                 catch (Exception e)
                 {

@@ -149,8 +149,8 @@ namespace IXVEVO.VELLANEX.Bios.PublicWmi
                     {
                         // These settings must match Encrypt's exactly, or decryption fails or
                         // yields garbage.
-                        symmetricKey.BlockSize = 256;
-                        symmetricKey.KeySize = 256;
+                        symmetricKey.BlockSize = KEYSIZE;
+                        symmetricKey.KeySize = KEYSIZE;
                         symmetricKey.Mode = CipherMode.CBC;
                         symmetricKey.Padding = PaddingMode.PKCS7;
 

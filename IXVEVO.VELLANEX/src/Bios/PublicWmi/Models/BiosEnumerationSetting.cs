@@ -72,8 +72,6 @@ namespace IXVEVO.VELLANEX.Bios.PublicWmi.Models
                 // stored.
                 if (_valueStorage != null)
                 {
-                    (_valueStorage as string).Split(','); //options array
-
                     // Entries are written in PossibleValues order, with '*' before each one equal
                     // to value (ordinal, case-sensitive). {"Off","On"} with "On" gives "Off,*On".
                     // A value not in the list leaves no '*', so Value then reads null.
