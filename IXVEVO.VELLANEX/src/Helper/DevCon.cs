@@ -286,8 +286,8 @@ namespace IXVEVO.VELLANEX.Helper
 
             if (Found)
             {
-                NativeMethods.SetupUOInfFlags fff = ((Flags & DEVCON_FLAG_FORCE) != 0) ? NativeMethods.SetupUOInfFlags.SUOI_FORCEDELETE : default(NativeMethods.SetupUOInfFlags);
-                if (NativeMethods.SetupUninstallOEMInf(FullPath, fff, IntPtr.Zero) == false)
+                NativeMethods.SetupUOInfFlags UninstallFlags = ((Flags & DEVCON_FLAG_FORCE) != 0) ? NativeMethods.SetupUOInfFlags.SUOI_FORCEDELETE : default(NativeMethods.SetupUOInfFlags);
+                if (NativeMethods.SetupUninstallOEMInf(FullPath, UninstallFlags, IntPtr.Zero) == false)
                 {
                     // Reinterprets the signed error as uint, so negative values line up with the
                     // constants above.
@@ -347,7 +347,7 @@ namespace IXVEVO.VELLANEX.Helper
             NativeMethods.SP_DEVINFO_DATA DevInfo = new NativeMethods.SP_DEVINFO_DATA();
             NativeMethods.SP_DEVINFO_LIST_DETAIL_DATA DeviceInfoSetDetail = new NativeMethods.SP_DEVINFO_LIST_DETAIL_DATA();
             bool InfMatching = false;
-            bool AllocatedDevs;
+            bool DeviceMatched;
             bool All = false;
             Guid ClassGUID = new Guid();
             uint RequiredSize = 0;
@@ -409,11 +409,11 @@ namespace IXVEVO.VELLANEX.Helper
             }
             // True exactly when no class argument was given. A class argument that matched nothing
             // has already returned above.
-            var IsClassGUIDPresent = RequiredSize <= 0 ? true : false ;
+            var IsClassGUIDAbsent = RequiredSize <= 0;
 
             if (InfMatching || All)
             {
-                if (IsClassGUIDPresent)
+                if (IsClassGUIDAbsent)
                 {
                     Devs = NativeMethods.SetupDiGetClassDevsExW(IntPtr.Zero, 0,
                         IntPtr.Zero,
@@ -436,7 +436,7 @@ namespace IXVEVO.VELLANEX.Helper
             {
                 // Only exact instance IDs were given. The list starts empty, and
                 // SetupDiOpenDeviceInfo adds each named device.
-                if (IsClassGUIDPresent)
+                if (IsClassGUIDAbsent)
                 {
                     Devs = NativeMethods.SetupDiCreateDeviceInfoListExW(IntPtr.Zero,
                         IntPtr.Zero,
@@ -490,10 +490,10 @@ namespace IXVEVO.VELLANEX.Helper
                         if (InfMatching)
                         {
                             i = argIdx;
-                            AllocatedDevs = false;
+                            DeviceMatched = false;
                             // The first argument that matches wins, and the remaining IDs are not
                             // tested for this device.
-                            while (i < argc && !AllocatedDevs)
+                            while (i < argc && !DeviceMatched)
                             {
                                 // A null device ID becomes "", so the regex still runs.
                                 string DevId = NativeMethods.CM_Get_Device_ID_Ex(Convert.ToInt32(DevInfo.devInst), DeviceInfoSetDetail.RemoteMachineHandle) ?? string.Empty;
@@ -502,7 +502,7 @@ namespace IXVEVO.VELLANEX.Helper
                                 {
                                     if (WildCardMatch(DevId, IdList[i]))
                                     {
-                                        AllocatedDevs = true;
+                                        DeviceMatched = true;
                                     }
                                 }
                                 else
@@ -514,7 +514,7 @@ namespace IXVEVO.VELLANEX.Helper
 
                                     if (WildCardMatch(dev_sz, IdList[i]) || WildCardMatch(compat_sz, IdList[i]))
                                     {
-                                        AllocatedDevs = true;
+                                        DeviceMatched = true;
                                     }
                                 }
                                 i++;
@@ -522,9 +522,9 @@ namespace IXVEVO.VELLANEX.Helper
                         }
                         else
                         {
-                            AllocatedDevs = true;
+                            DeviceMatched = true;
                         }
-                        if (AllocatedDevs)
+                        if (DeviceMatched)
                         {
                             // On a callback error the loop breaks, and Devs is still destroyed
                             // below.
