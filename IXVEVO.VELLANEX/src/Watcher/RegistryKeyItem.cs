@@ -87,11 +87,11 @@ namespace IXVEVO.VELLANEX.Watcher
             {
                 // The type test is exact, so only AbsentRegistryValue itself counts as a value
                 // that should be missing. For those, a failed read logs no warning.
-                bool registryKeyExists = value.GetType() != typeof(AbsentRegistryValue);
+                bool valueShouldExist = value.GetType() != typeof(AbsentRegistryValue);
 
                 // ReadFromRegistry never returns null. Any read failure comes back as an
                 // AbsentRegistryValue.
-                RegistryValue registryValueInRegistry = ReadFromRegistry(value, registryRoot, registryKey, registryKeyExists);
+                RegistryValue registryValueInRegistry = ReadFromRegistry(value, registryRoot, registryKey, valueShouldExist);
 
                 if (!value.Equals(registryValueInRegistry))
                 {
