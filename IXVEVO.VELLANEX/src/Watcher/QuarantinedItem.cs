@@ -17,19 +17,19 @@ namespace IXVEVO.VELLANEX.Watcher
         /// </summary>
         public QuarantinedItem(string dataString)
         {
-            string[] ss = dataString.Split(QuarantinedItem._Delimiter);
+            string[] fields = dataString.Split(QuarantinedItem._Delimiter);
                 
             try
             {
-                this.Guid = new Guid(ss[0]);
-                this.WatchedItemName = ss[1];
-                this.AttackedName = ss[2];
-                this.AttackerName = ss[3];
-                this.AttackerPath = ss[4];
-                this.AttackerSize = Convert.ToInt64(ss[5]);
+                this.Guid = new Guid(fields[0]);
+                this.WatchedItemName = fields[1];
+                this.AttackedName = fields[2];
+                this.AttackerName = fields[3];
+                this.AttackerPath = fields[4];
+                this.AttackerSize = Convert.ToInt64(fields[5]);
                 // The timestamp must match _TimeStampFormat exactly. The invariant culture keeps
                 // the round trip independent of the machine's locale.
-                this.TimeStamp = DateTime.ParseExact(ss[6], _TimeStampFormat, CultureInfo.InvariantCulture);
+                this.TimeStamp = DateTime.ParseExact(fields[6], _TimeStampFormat, CultureInfo.InvariantCulture);
             }
             catch (Exception)
             {
