@@ -125,11 +125,11 @@ namespace IXVEVO.VELLANEX.Watcher
             var optionChanged = true;
             if (selectedOption != null)
             {
-                var gOption = Options.Where(x => x.Level >= selectedOption.Level).ToList();
+                var optionsFromSelectedLevel = Options.Where(x => x.Level >= selectedOption.Level).ToList();
 
                 if (CheckSelectedOption())
                 {
-                    foreach (var o in gOption)
+                    foreach (var o in optionsFromSelectedLevel)
                     {
                         o.GroupedRegistryKeys?.ForEach(
                             x =>
@@ -239,8 +239,7 @@ namespace IXVEVO.VELLANEX.Watcher
         {
             if (!Parent.MembersAllowedToFix)
             {
-                var result = DoWatchOnly(watchReason);
-                return result;
+                return DoWatchOnly(watchReason);
             }
             else
             {
