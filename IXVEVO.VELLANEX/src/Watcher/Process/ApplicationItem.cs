@@ -720,7 +720,7 @@ namespace IXVEVO.VELLANEX.Watcher.Process
                         if (waitBeforeStart)
                         {
                             // Seconds are converted to milliseconds, so 5 becomes 5000.
-                            uint delay = _TimeToWaitForApplicationToRun_s * (1000);
+                            uint delay = _TimeToWaitForApplicationToRun_s * 1000;
                             HpLogger.Log.Verbose($"Waiting {_TimeToWaitForApplicationToRun_s} seconds for the application to start by itself");
                             int processId;
                             isRunning = ImpersonationHelper.WaitForApplicationToRun(Name, out processId, delay);
@@ -868,7 +868,7 @@ namespace IXVEVO.VELLANEX.Watcher.Process
         private WatchAndFixResult InternalDoWatchAndFix(WatchReason watchReason = WatchReason.Normal)
         {
             HpLogger.Log.TraceIn();
-            bool ret2SureRunComplianceState = false;
+            bool reportFixedAutomatically = false;
 
             if (!ImpersonationHelper.IsAnySessionActive())
             {
@@ -901,8 +901,7 @@ namespace IXVEVO.VELLANEX.Watcher.Process
                 {
                     DetailsParams = new object[] { Parent.Description };
                 }
-                ret = WatchAndFixResult.ErrorInvalidExecutable;
-                return ret;
+                return WatchAndFixResult.ErrorInvalidExecutable;
             }
             else
             {
@@ -978,7 +977,7 @@ namespace IXVEVO.VELLANEX.Watcher.Process
                     ret = WatchAndFixResult.Fixed;
                     // An application that was already running and valid is reported as
                     // FixedAutomatically rather than by the usual result mapping.
-                    ret2SureRunComplianceState = true;
+                    reportFixedAutomatically = true;
                 }
             }
 
@@ -986,7 +985,7 @@ namespace IXVEVO.VELLANEX.Watcher.Process
             {
                 HpLogger.Log.Verbose("Application " + Name + " could not be fixed. REASON=" + ret.ToString());
             }
-            SureRunComplianceStateTypes retSureRunComplianceState = ret2SureRunComplianceState == true ? SureRunComplianceStateTypes.FixedAutomatically : SureRunComplianceStateTypeFromWatchAndFixResult.ToSureRunComplianceState(ret);
+            SureRunComplianceStateTypes retSureRunComplianceState = reportFixedAutomatically ? SureRunComplianceStateTypes.FixedAutomatically : SureRunComplianceStateTypeFromWatchAndFixResult.ToSureRunComplianceState(ret);
             PublishEventToAnalytics(retSureRunComplianceState);
             HpLogger.Log.TraceOut();
             return ret;
