@@ -43,7 +43,7 @@ namespace IXVEVO.VELLANEX.Helper
             {
                 lock (_SyncRoot)
                 {
-                    return _List.Count();
+                    return _List.Count;
                 }
             }
         }
