@@ -50,10 +50,10 @@ namespace IXVEVO.VELLANEX.Helper
             var infFiles = FileHelper.GetFilesContaining(Global.DriverInfFolder, "*.inf", searchWord, Global.DriverInfMaxSearchLength, false, true);
             foreach(var file in infFiles)
             {
-                var tmp = UninstallPackage(Path.GetFileName(file));
-                if (tmp != 0)
+                var result = UninstallPackage(Path.GetFileName(file));
+                if (result != 0)
                 {
-                    hr = tmp;
+                    hr = result;
                 }
             }
             return hr;

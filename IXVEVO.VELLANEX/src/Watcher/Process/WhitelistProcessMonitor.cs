@@ -267,13 +267,13 @@ namespace IXVEVO.VELLANEX.Watcher.Process
                 List<Int32> failedProcesses = new List<Int32>();
                 
                 // Iterates over a copy so the driver calls run against a fixed set of keys.
-                var temp = new ConcurrentDictionary<int, WhitelistItem>(m_whitelistedPIDs);
-                foreach (Int32 key in temp.Keys)
+                var snapshot = new ConcurrentDictionary<int, WhitelistItem>(m_whitelistedPIDs);
+                foreach (Int32 key in snapshot.Keys)
                 {
                     var result = DriverController.Instance.AddToWhitelist(key,
                         NativeMethods.HPSRA_WHITELIST_OPERATION.ADD_TO_WHITELIST);
 
-                    if(temp.TryGetValue(key, out var item))
+                    if(snapshot.TryGetValue(key, out var item))
                     {
                         item.IsWhitelisted = result;
                         // TryAdd never replaces an existing entry. The result reaches the stored
