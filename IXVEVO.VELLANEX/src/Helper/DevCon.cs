@@ -109,7 +109,7 @@ namespace IXVEVO.VELLANEX.Helper
                 FullHardwareID = string.Copy(Hw);
 
                 uint RequiredSize = 0;
-                if (NativeMethods.SetupDiGetINFClass(InfFileName.ToString(), out ClassGUID, ClassName, NativeMethods.MAX_CLASS_NAME_LEN, out RequiredSize) == true)
+                if (NativeMethods.SetupDiGetINFClass(InfFileName, out ClassGUID, ClassName, NativeMethods.MAX_CLASS_NAME_LEN, out RequiredSize) == true)
                 {
                     DeviceInfoSet = NativeMethods.SetupDiCreateDeviceInfoListExW(ref ClassGUID, IntPtr.Zero, null, IntPtr.Zero);
                     if (DeviceInfoSet != NativeMethods.INVALID_HANDLE_VALUE_PTR)
@@ -185,7 +185,7 @@ namespace IXVEVO.VELLANEX.Helper
                     return EXIT_FAIL;
                 }
                 
-                if (Convert.ToInt64(NativeMethods.GetFileAttributes(ExpandedInfPath.ToString())) == -1)
+                if (Convert.ToInt64(NativeMethods.GetFileAttributes(ExpandedInfPath)) == -1)
                 {
                     return EXIT_FAIL;
                 }
