@@ -15,7 +15,7 @@ namespace NotificationApp.Models
         bool m_isSelected;
         string m_attackedName;
         string m_attackerName;
-        string m_watchedItemPath;
+        string m_watchedItemName;
         string m_attackerPath;
         long m_attackerSize;
         DateTime m_timeStamp;
@@ -72,15 +72,14 @@ namespace NotificationApp.Models
         }
 
         /// <summary>
-        /// Stored in m_watchedItemPath; the raised name must stay "WatchedItemName" for bindings to
-        /// update.
+        /// The raised name must stay "WatchedItemName" for bindings to update.
         /// </summary>
         public string WatchedItemName
         {
-            get => m_watchedItemPath;
+            get => m_watchedItemName;
             set
             {
-                m_watchedItemPath = value;
+                m_watchedItemName = value;
                 OnPropertyChanged("WatchedItemName");
             }
         }
