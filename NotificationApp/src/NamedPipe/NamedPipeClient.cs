@@ -141,7 +141,7 @@ namespace NotificationApp.NamedPipe
                 }
                 catch (Exception e)
                 {
-                    NotificationApp.Logger.HpLogger.Log.Exception(e, "VELLANEX Exception");
+                    Logger.HpLogger.Log.Exception(e, "VELLANEX Exception");
 
                     if (isPipe2)
                     {
@@ -448,13 +448,13 @@ namespace NotificationApp.NamedPipe
         public bool SendResumeSuspendedItem(Message.ResumeSuspendedItem.ResumeSuspendedItem resumeSuspendedItem)
         {
             Logger.HpLogger.Log.TraceIn();
-            var namedPipeMessage = new NamedPipe.Message.NamedPipeMessage()
+            var namedPipeMessage = new NamedPipeMessage()
             {
-                MessageType =  NamedPipe.Message.NotificationAppMessageType.ResumeSuspendedItem,
+                MessageType =  NotificationAppMessageType.ResumeSuspendedItem,
                 Message = Helper.XmlSerializationExtension.SerializeObjectToXml<Message.ResumeSuspendedItem.ResumeSuspendedItem>(resumeSuspendedItem)
             };
 
-            var stringMessage = Helper.XmlSerializationExtension.SerializeObjectToXml<NamedPipe.Message.NamedPipeMessage>(namedPipeMessage);
+            var stringMessage = Helper.XmlSerializationExtension.SerializeObjectToXml<NamedPipeMessage>(namedPipeMessage);
 
             bool result = SendWaitableMessage(stringMessage);
 
@@ -466,13 +466,13 @@ namespace NotificationApp.NamedPipe
         public bool SendRemoveNetworkIsolation(Message.RemoveNetworkIsolation.ChangeNetworkIsolationState removeNetworkIsolation )
         {
             Logger.HpLogger.Log.TraceIn();
-            var namedPipeMessage = new NamedPipe.Message.NamedPipeMessage()
+            var namedPipeMessage = new NamedPipeMessage()
             {
-                MessageType = NamedPipe.Message.NotificationAppMessageType.RemoveNetworkIsolation,
+                MessageType = NotificationAppMessageType.RemoveNetworkIsolation,
                 Message = Helper.XmlSerializationExtension.SerializeObjectToXml<Message.RemoveNetworkIsolation.ChangeNetworkIsolationState>(removeNetworkIsolation)
                 };
 
-            var stringMessage = Helper.XmlSerializationExtension.SerializeObjectToXml<NamedPipe.Message.NamedPipeMessage>(namedPipeMessage);
+            var stringMessage = Helper.XmlSerializationExtension.SerializeObjectToXml<NamedPipeMessage>(namedPipeMessage);
 
             bool result = SendWaitableMessage(stringMessage);
 
@@ -491,17 +491,17 @@ namespace NotificationApp.NamedPipe
                 Dbcc_name = dbcc_name
             };
 
-            var namedPipeMessage = new NamedPipe.Message.NamedPipeMessage()
+            var namedPipeMessage = new NamedPipeMessage()
             {
-                MessageType = NamedPipe.Message.NotificationAppMessageType.NotifyNetworkDeviceNodeChanged,
+                MessageType = NotificationAppMessageType.NotifyNetworkDeviceNodeChanged,
                 Message = Helper.XmlSerializationExtension.SerializeObjectToXml<Message.DeviceNotification.DeviceNotification>(deviceNotification)
             };
 
-            var stringMessage = Helper.XmlSerializationExtension.SerializeObjectToXml<NamedPipe.Message.NamedPipeMessage>(namedPipeMessage);
+            var stringMessage = Helper.XmlSerializationExtension.SerializeObjectToXml<NamedPipeMessage>(namedPipeMessage);
 
             bool result = SendWaitableMessage(stringMessage);
 
-            NotificationApp.Logger.HpLogger.Log.TraceOut();
+            Logger.HpLogger.Log.TraceOut();
             return result;
         }
     }
@@ -584,8 +584,6 @@ namespace NotificationApp.NamedPipe
         {
             bool aProperConnection = false;
 
-            int WaitForPipeTimeout = 5; // seconds
-            int Timer = 0;
             while (!pipeClient.IsConnected)
             {
                 try
@@ -600,15 +598,13 @@ namespace NotificationApp.NamedPipe
                 catch (Exception ex)
                 {
                     //InvalidOperationException -possible because the connection is no longer accepting for a while
-                    NotificationApp.Logger.HpLogger.Log.Exception(ex, "pipe name = " + this._name);
+                    Logger.HpLogger.Log.Exception(ex, "pipe name = " + this._name);
                 }
 
                 if (!pipeClient.IsConnected)
                 {
                     Thread.Sleep(1000);
                 }
-
-                Timer += 1;
             }
 
             if (pipeClient.IsConnected)
@@ -618,18 +614,15 @@ namespace NotificationApp.NamedPipe
                     uint procId;
                     // The pipe's server process id is mapped through WMI to a Windows service, and
                     // that service's image path is then checked.
-                    Microsoft.Win32.SafeHandles.SafePipeHandle handle = pipeClient.SafePipeHandle;
-
 #pragma warning disable CA1806 // Do not ignore method results
-                    NotificationApp.Helper.NativeMethods.GetNamedPipeServerProcessId(handle, out procId);
+                    Helper.NativeMethods.GetNamedPipeServerProcessId(pipeClient.SafePipeHandle, out procId);
 #pragma warning restore CA1806 // Do not ignore method results
 
-                    int tmp = (int)procId;
                     string pathName = "";
                     // The id is formatted from an integer, so the query contains only digits. If
                     // no service matches, pathName stays empty.
-                    string q = "SELECT PathName FROM Win32_Service WHERE ProcessId = " + tmp.ToString();
-                    using (ManagementObjectSearcher searcher = new System.Management.ManagementObjectSearcher(q))
+                    string query = "SELECT PathName FROM Win32_Service WHERE ProcessId = " + procId.ToString();
+                    using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(query))
                     {
                         using (ManagementObjectCollection results = searcher.Get())
                         {
@@ -646,7 +639,7 @@ namespace NotificationApp.NamedPipe
                     string publisher;
                     // The expected signer is whoever signed this executable. If that publisher
                     // cannot be read, the connection is rejected.
-                    bool allowed = AssemblySignatureAuthentication.Instance.GetPublisher(System.Reflection.Assembly.GetExecutingAssembly().Location, out publisher);
+                    bool allowed = AssemblySignatureAuthentication.Instance.GetPublisher(Assembly.GetExecutingAssembly().Location, out publisher);
                     if (allowed)
                     {
                         codeSigned = AssemblySignatureAuthentication.Instance.ValidateSignaturesFromAssembly(pathName, publisher);
@@ -661,7 +654,7 @@ namespace NotificationApp.NamedPipe
                 catch (Exception ex)
                 {
                     //InvalidOperationException -possible because the connection is no longer accepting for a while
-                    NotificationApp.Logger.HpLogger.Log.Exception(ex, "pipe name = " + this._name);
+                    Logger.HpLogger.Log.Exception(ex, "pipe name = " + this._name);
                 }
             }
             else
@@ -781,7 +774,7 @@ namespace NotificationApp.NamedPipe
                     catch (Exception ex)
                     {
                         // A handler failure is only logged, so reading goes on with the next message.
-                        NotificationApp.Logger.HpLogger.Log.Exception(ex, "pipe name = " + this._name);
+                        Logger.HpLogger.Log.Exception(ex, "pipe name = " + this._name);
                     }
                     info.Reset();
                     // Each message gets fresh state, so no text carries over into the next one.
