@@ -284,11 +284,11 @@ public class hpLog
         {
             strRetVal = "ulong";
         }
-        else if (type == typeof(nint))
+        else if (type == typeof(IntPtr))
         {
             strRetVal = "IntPtr";
         }
-        else if (type == typeof(nuint))
+        else if (type == typeof(UIntPtr))
         {
             strRetVal = "UIntPtr";
         }
@@ -401,7 +401,7 @@ public class hpLog
             //set the defaults   
             string strCaller;
             DateTime dNow = DateTime.Now;
-            int iThreadId = NotificationApp.Helper.NativeMethods.GetCurrentThreadId();
+            int iThreadId = Helper.NativeMethods.GetCurrentThreadId();
 
 
             //get the caller's details so we can trace it down the stack

@@ -4,7 +4,6 @@ using System.IO;
 using System.Reflection;
 using System.Text;
 using System.Diagnostics;
-using NotificationApp.Logger;
 
 namespace NotificationApp.Logger;
 
