@@ -57,7 +57,7 @@ namespace NotificationApp
 
                     // Restoring Normal brings back a minimized window before it is shown and
                     // activated.
-                    Window.WindowState = System.Windows.WindowState.Normal;
+                    Window.WindowState = WindowState.Normal;
                     Window.Show();
                     Window.Activate();
                     Window.Focus();
@@ -94,7 +94,7 @@ namespace NotificationApp
                         Window.Closed += Window_Closed;
                     }
 
-                    Window.WindowState = System.Windows.WindowState.Normal;
+                    Window.WindowState = WindowState.Normal;
                     // WPF rejects a window as its own owner, and a closed owner throws; such
                     // failures land in the catch below and the method returns false.
                     Window.Owner = owner ?? Application.Current.MainWindow;
