@@ -219,11 +219,11 @@ namespace IXVEVO.PlatformCertificate.Validator.Services
         {
             try
             {
-                var extension = certificate.GetExtensionValue(new DerObjectIdentifier("2.5.29.14"));
+                var extension = certificate.GetExtensionValue(new DerObjectIdentifier(X509Extensions.SubjectKeyIdentifier.Id));
                 if (extension == null)
                     return string.Empty;
 
-                var expandedExtension = (SubjectKeyIdentifier)SubjectKeyIdentifier.GetInstance(new Asn1InputStream(extension.GetOctets()).ReadObject());
+                var expandedExtension = SubjectKeyIdentifier.GetInstance(new Asn1InputStream(extension.GetOctets()).ReadObject());
 
                 var keyId = expandedExtension.GetKeyIdentifier();
                 return BitConverter.ToString(keyId);
@@ -314,10 +314,10 @@ namespace IXVEVO.PlatformCertificate.Validator.Services
         /// <returns>Whether they are the same</returns>
         private static bool IsValidDn(string expectedDn, string actualDn)
         {
-            var split1 = SplitDn(expectedDn);
-            var split2 = SplitDn(actualDn);
+            var expectedParts = SplitDn(expectedDn);
+            var actualParts = SplitDn(actualDn);
 
-            return split1.Count == split2.Count && !split1.Except(split2).Any() && !split2.Except(split1).Any();
+            return expectedParts.Count == actualParts.Count && !expectedParts.Except(actualParts).Any() && !actualParts.Except(expectedParts).Any();
         }
 
         /// <summary>
