@@ -70,8 +70,7 @@ namespace IXVEVO.PlatformCertificate.Validator.Services
                     return new RevocationResult(RevocationStatus.UNAVAILABLE, unavailableMessage);
                 }
 
-                var revocationResult = IsCertificateRevoked(certificate.SerialNumber, crlData, issuerCertificate);
-                return revocationResult;
+                return IsCertificateRevoked(certificate.SerialNumber, crlData, issuerCertificate);
             }
             catch (Exception e)
             {
@@ -107,8 +106,7 @@ namespace IXVEVO.PlatformCertificate.Validator.Services
                     return new RevocationResult(RevocationStatus.UNAVAILABLE, unavailableMessage);
                 }
 
-                var revocationResult = IsCertificateRevoked(certificate.SerialNumber, crlData, issuerCertificate);
-                return revocationResult;
+                return IsCertificateRevoked(certificate.SerialNumber, crlData, issuerCertificate);
             }
             catch (Exception e)
             {
@@ -171,7 +169,7 @@ namespace IXVEVO.PlatformCertificate.Validator.Services
                     return new List<string>();
                 }
 
-                if (new Asn1InputStream(extension.GetOctets()).ReadObject() is DerSequence { } sequence)
+                if (new Asn1InputStream(extension.GetOctets()).ReadObject() is DerSequence sequence)
                 {
                     return ProcessDistributionPoints(sequence);
                 }
