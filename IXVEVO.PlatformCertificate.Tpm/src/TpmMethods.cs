@@ -31,7 +31,7 @@ namespace IXVEVO.PlatformCertificate.Tpm
         private const uint EK_INDEX_RSA_4096_2 = 0x1C0001E;
 
         private AuthSession _hmacSession;
-        private AuthSession _sess;
+        private AuthSession _policySession;
 
         private Tpm2 _tpm;
 
@@ -70,7 +70,7 @@ namespace IXVEVO.PlatformCertificate.Tpm
                 // The HMAC session authorizes CreatePrimary. The policy session is reused by
                 // ActivateCredential and stays open until FlushSessions.
                 _hmacSession = _tpm.StartAuthSessionEx(TpmSe.Hmac, TpmAlgId);
-                _sess = _tpm.StartAuthSessionEx(TpmSe.Policy, TpmAlgId);
+                _policySession = _tpm.StartAuthSessionEx(TpmSe.Policy, TpmAlgId);
                 _isInitialized = true;
             }
             catch (Exception ex)
@@ -212,8 +212,8 @@ namespace IXVEVO.PlatformCertificate.Tpm
             try
             {
                 ISigSchemeUnion scheme = new SchemeEcdsa(TpmAlgId);
-                var ss = _tpm?.Sign(handle, hash.HashData, scheme, TpmHashCheck.Null());
-                if (ss == null)
+                var signature = _tpm?.Sign(handle, hash.HashData, scheme, TpmHashCheck.Null());
+                if (signature == null)
                 {
                     throw TpmException.SignFailed(
                         new InvalidOperationException("Signature is null for Sign command"),
@@ -221,12 +221,12 @@ namespace IXVEVO.PlatformCertificate.Tpm
                 }
                 // The cast throws InvalidCastException if the key is not ECDSA, and that is
                 // reported as SignFailed.
-                var se = (SignatureEcdsa)ss;
+                var ecdsaSignature = (SignatureEcdsa)signature;
 
                 return new Models.SignaturePackage
                 {
-                    FirstSignaturePart = se.signatureS,
-                    SecondSignaturePart = se.signatureR
+                    FirstSignaturePart = ecdsaSignature.signatureS,
+                    SecondSignaturePart = ecdsaSignature.signatureR
                 };
 
             }
@@ -261,19 +261,19 @@ namespace IXVEVO.PlatformCertificate.Tpm
 
             try
             {
-                var m = new Marshaller(credentialBlobBytes, DataRepresentation.Tpm);
+                var marshaller = new Marshaller(credentialBlobBytes, DataRepresentation.Tpm);
                 var credentialBlob = new IdObject();
 
                 // The blob consists of: Hmac, EncryptedIdObject
-                var len = m.Get<int>();
-                credentialBlob.integrityHMAC = m.GetArray<byte>(len);
-                len = m.Get<int>();
-                credentialBlob.encIdentity = m.GetArray<byte>(len);
+                var len = marshaller.Get<int>();
+                credentialBlob.integrityHMAC = marshaller.GetArray<byte>(len);
+                len = marshaller.Get<int>();
+                credentialBlob.encIdentity = marshaller.GetArray<byte>(len);
 
                 // Sets up the shared policy session for ActivateCredential: PolicySecret on the
                 // endorsement hierarchy, then the command code, then PolicyOR over the fixed
                 // digests. For hash algorithms other than SHA-256 or SHA-384, no PolicyOR is sent.
-                UpdatePolicySession(TpmCc.ActivateCredential, _sess, TpmAlgId);
+                UpdatePolicySession(TpmCc.ActivateCredential, _policySession, TpmAlgId);
 
                 // A second policy session, built with the EK's name algorithm, satisfies the EK's
                 // own authorization. It is flushed whether or not the activation succeeds.
@@ -294,9 +294,9 @@ namespace IXVEVO.PlatformCertificate.Tpm
                 {
                     sessEk.RunPolicy(_tpm, tree, null);
 
-                    // The two sessions are applied in order. _sess authorizes aesHandle and sessEk
+                    // The two sessions are applied in order. _policySession authorizes aesHandle and sessEk
                     // authorizes ekHandle.
-                    var tpmCred = _tpm[_sess, sessEk]
+                    var tpmCred = _tpm[_policySession, sessEk]
                         .ActivateCredential(aesHandle, ekHandle, credentialBlob, encSecret);
                     return tpmCred ?? Array.Empty<byte>();
                 }
@@ -325,7 +325,7 @@ namespace IXVEVO.PlatformCertificate.Tpm
             {
                 return;
             }
-            _tpm?.FlushContext(_sess);
+            _tpm?.FlushContext(_policySession);
             _tpm?.FlushContext(_hmacSession);
         }
 
@@ -510,22 +510,22 @@ namespace IXVEVO.PlatformCertificate.Tpm
                 return false;
             }
 
-            foreach (var th in handles.handle)
+            foreach (var tpmHandle in handles.handle)
             {
-                if (th.handle >= idx)
+                if (tpmHandle.handle >= idx)
                 {
                     // Moves the cursor past the highest handle seen so the next page does not
                     // return it again.
-                    idx = th.handle + 1;
+                    idx = tpmHandle.handle + 1;
                 }
 
                 // A handle at or above TPM_PERSISTENT_LAST ends the scan without being added.
-                if (th.handle >= TPM_PERSISTENT_LAST)
+                if (tpmHandle.handle >= TPM_PERSISTENT_LAST)
                 {
                     return false;
                 }
 
-                handleList.Add(th);
+                handleList.Add(tpmHandle);
             }
 
             return true;
