@@ -9,6 +9,6 @@ namespace IXVEVO.PlatformCertificate.Shared.Installer.CustomException
         /// <summary>
         /// Keeps the original extraction error as InnerException, so handlers can still inspect it.
         /// </summary>
-        public CertificateExtractionException(string message, System.Exception innerException) : base(message, innerException) { }
+        public CertificateExtractionException(string message, Exception innerException) : base(message, innerException) { }
     }
 }

@@ -14,7 +14,7 @@ namespace IXVEVO.PlatformCertificate.Shared.Installer.CustomException
         {
         }
 
-        public CertificateInstallerException(string message, System.Exception innerException) : base(message, innerException)
+        public CertificateInstallerException(string message, Exception innerException) : base(message, innerException)
         {
         }
     }
