@@ -170,15 +170,15 @@ namespace IXVEVO.PlatformCertificate.Installer.Uefi
 					// lastError 203 = ERROR_ENVVAR_NOT_FOUND
 					if (lastError == 203)
 					{
-						_logger?.Verbose("UEFI variable does not exist. Proceeding without reading it.");
+						_logger.Verbose("UEFI variable does not exist. Proceeding without reading it.");
 					}
 					else if (bufSize > maxSize)
 					{
-						_logger?.Verbose("Buffer size exceeded maximum limit. Proceeding without reading it.");
+						_logger.Verbose("Buffer size exceeded maximum limit. Proceeding without reading it.");
 					}
 					else if (lastError != 122)
 					{
-						_logger?.Verbose(
+						_logger.Verbose(
 							"Failed to get UEFI variable content. Error code: {LastError}." +
 							"Proceeding without reading it.", lastError);
 					}
@@ -243,12 +243,12 @@ namespace IXVEVO.PlatformCertificate.Installer.Uefi
 						bufSize
 					);
 
-					var existingCertFilter = bytesRead != 0;
+					var certificateExists = bytesRead != 0;
 					int lastError = Marshal.GetLastWin32Error();
 
 					// check if the variable does not exist
 					// lastError 203 = ERROR_ENVVAR_NOT_FOUND
-					if (!existingCertFilter && lastError == 203)
+					if (!certificateExists && lastError == 203)
 					{
 						_logger.Information("UEFI variable {VariableName} does not exist, nothing to delete", "HpPlatformCertificateBase");
 						// A variable that is already absent counts as successfully deleted.
