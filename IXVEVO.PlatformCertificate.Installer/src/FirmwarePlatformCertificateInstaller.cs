@@ -9,6 +9,7 @@ using IXVEVO.PlatformCertificate.Shared.Installer.CustomException;
 using IXVEVO.PlatformCertificate.Logging.Abstractions;
 using IXVEVO.PlatformCertificate.Logging.Adapters;
 using IXVEVO.PlatformCertificate.Shared.Installer.Utilities;
+using Org.BouncyCastle.X509;
 using System;
 using System.IO;
 
@@ -82,7 +83,7 @@ namespace IXVEVO.PlatformCertificate.Installer
                 throw new ArgumentException("Certificate buffer cannot be null or empty.", nameof(certificateBytes));
             }
 
-            Org.BouncyCastle.X509.X509V2AttributeCertificate certificate;
+            X509V2AttributeCertificate certificate;
             string fileName;
 
             try
@@ -153,10 +154,10 @@ namespace IXVEVO.PlatformCertificate.Installer
 
                 //certificatefile as .cer files
                 case ".cer":
-                    var CertificateBytes = _iCertificateUtilities.ReadCertificateFromFile(filepath);
+                    var certificateBytes = _iCertificateUtilities.ReadCertificateFromFile(filepath);
                     //Prepare CertificateBundle
                     certificateBundle = new CertificateBundle(
-                        PlatCertBytes: CertificateBytes,
+                        PlatCertBytes: certificateBytes,
                         PlatCertName: Path.GetFileNameWithoutExtension(filepath) + ".cer"
                     );
                     break;
@@ -302,7 +303,7 @@ namespace IXVEVO.PlatformCertificate.Installer
         /// <returns>
         /// True if the Platform Certificate bundle is stored successfully or already exist in EFI partition, otherwise false.
         /// </returns>
-        private bool InstallCertificateBundleIntoEsp(Org.BouncyCastle.X509.X509V2AttributeCertificate certificate, CertificateBundle bundle)
+        private bool InstallCertificateBundleIntoEsp(X509V2AttributeCertificate certificate, CertificateBundle bundle)
         {
             _logger.Information("Starting Platform Certificate Bundle installation on EFI partition");
             var certificateFromEsp = _iEspInstaller.LoadPlatformCertificate(bundle.PlatCertName);
@@ -386,7 +387,7 @@ namespace IXVEVO.PlatformCertificate.Installer
         /// <returns>
         /// True if the Platform Certificate bundle is stored successfully or already exist in UEFI variable, otherwise false.
         /// </returns>
-        private bool InstallCertificateBundleIntoUefi(Org.BouncyCastle.X509.X509V2AttributeCertificate certificate, CertificateBundle bundle)
+        private bool InstallCertificateBundleIntoUefi(X509V2AttributeCertificate certificate, CertificateBundle bundle)
         {
             _logger.Information("Starting Platform Certificate Bundle installation into UEFI variable");
             // The length of the new certificate is passed as the read size for the existing
@@ -430,18 +431,17 @@ namespace IXVEVO.PlatformCertificate.Installer
             }
 
             var swidToInstall = _iCertificateUtilities.GetSwidtagNotBefore(swidBytes);
-            var swidOnUefi = _iUefiInstaller.GetRawVariable("HpRimBase");
-            var swidInUefi = swidOnUefi != null ? _iCertificateUtilities.GetSwidtagNotBefore(swidOnUefi) : null;
+            var swidFileFromUefi = _iUefiInstaller.GetRawVariable("HpRimBase");
+            var swidOnUefi = swidFileFromUefi != null ? _iCertificateUtilities.GetSwidtagNotBefore(swidFileFromUefi) : null;
             // An unreadable or missing timestamp on either side means no skip, so the variable is
             // overwritten.
-            if ((swidInUefi.HasValue && swidToInstall.HasValue && swidInUefi >= swidToInstall))
+            if (swidOnUefi.HasValue && swidToInstall.HasValue && swidOnUefi >= swidToInstall)
             {
                 _logger.Warning("Skipping RIM Bundle installation into UEFI variable. .swidtag already exists with a newer or equal timestamp.");
                 return true;
             }
 
-            var result = _iUefiInstaller.SetRawVariable(swidBytes, "HpRimBase");
-            if (!result)
+            if (!_iUefiInstaller.SetRawVariable(swidBytes, "HpRimBase"))
             {
                 _logger.Error("Failed to store .swidtag into UEFI variable {VariableName}", "HpRimBase");
                 return false;
