@@ -152,7 +152,7 @@ namespace IXVEVO.PlatformCertificate.Installer.Utilities
         /// Process certificate attributes.
         /// </summary>
         /// <param name="attributes">Certificate attributes.</param>
-        /// <returns>Certificate attributes.</returns>
+        /// <returns>The device serial number; empty when there is none.</returns>
         public string ProcessCertificateAttributesAndReturnSN(X509Attribute[] attributes)
         { 
             // Attributes are scanned in order and the first one with the platform configuration
@@ -484,11 +484,11 @@ namespace IXVEVO.PlatformCertificate.Installer.Utilities
             if (string.IsNullOrEmpty(compString))
                 return string.Empty;
             
-            string reformSting = compString.Replace("CONTEXT ", string.Empty);
+            string trimmedComponents = compString.Replace("CONTEXT ", string.Empty);
             
-            reformSting = reformSting.Length < 5 ? reformSting :  reformSting.Substring(5);
+            trimmedComponents = trimmedComponents.Length < 5 ? trimmedComponents :  trimmedComponents.Substring(5);
             
-            return ConvertSerialNumberFromCertificate(reformSting);
+            return ConvertSerialNumberFromCertificate(trimmedComponents);
         }
 
         /// <summary>
