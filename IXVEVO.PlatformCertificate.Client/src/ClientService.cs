@@ -65,8 +65,8 @@ namespace IXVEVO.PlatformCertificate.Client
             _tpmMethod = tpmMethods ?? throw new ArgumentNullException(nameof(tpmMethods));
             // The logger must be assigned before the payload is parsed on the next line, because
             // the parser receives it. The fallback lets every later call skip null checks.
-            _logger = (ILoggerAdapter?)logger ?? NullLoggerAdapter.Instance;
-            (_payload, _parseError, _parseException) = Client.SUS.SusPayloadHandler.Parse(json, _logger);
+            _logger = logger ?? NullLoggerAdapter.Instance;
+            (_payload, _parseError, _parseException) = SusPayloadHandler.Parse(json, _logger);
             _registryService = registryService ?? new RegistryService();
             // Ownership is fixed here, before any client exists: the client that
             // InitializeHttpClient creates later is disposed only because this flag is true. An

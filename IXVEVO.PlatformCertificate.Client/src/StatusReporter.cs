@@ -75,7 +75,7 @@ public sealed class StatusReporter : IDisposable
     /// </summary>
     public void HandleUnknownException(Exception ex)
     {
-        var error = new Util.Exceptions.ErrorInstance(
+        var error = new ErrorInstance(
             ex,
             ErrorCatalog.GetCode(ErrorCodes.UnknownError));
 
@@ -85,7 +85,7 @@ public sealed class StatusReporter : IDisposable
         AddManAction(PlatCertManagementId.InternalError, error.ErrorMessage);
         AddEvent(Event.CreatePlatCertErrorInfo(
             InternalErrorOpCodes.Unknown,
-            unchecked((int)ErrorCodes.UnknownError),
+            (int)ErrorCodes.UnknownError,
             error.ErrorMessage));
     }
 
@@ -187,7 +187,7 @@ public sealed class StatusReporter : IDisposable
                 AddManAction(PlatCertManagementId.InternalError, "Process terminated without reporting status");
                 AddEvent(Event.CreatePlatCertErrorInfo(
                     InternalErrorOpCodes.Unknown,
-                    unchecked((int)ErrorCodes.UnknownError),
+                    (int)ErrorCodes.UnknownError,
                     "Process terminated without reporting status"));
             }
 

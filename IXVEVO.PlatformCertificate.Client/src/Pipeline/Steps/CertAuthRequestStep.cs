@@ -69,7 +69,7 @@ namespace IXVEVO.PlatformCertificate.Client.Pipeline.Steps
             // serialized challenge.
             var responseBody =
                 await _httpClient.InvokeCertAuthAsync(requestPayload, context.Payload.Uuid) ?? throw HttpException.CertAuthResponseParseFailed(
-                    $"Cert-Auth request returned null response",
+                    "Cert-Auth request returned null response",
                     InternalErrorOpCodes.CertAuthResponseNoData);
 
             context.EncryptedBundleData = UnwrapCertAuthResponse(responseBody);
@@ -82,7 +82,7 @@ namespace IXVEVO.PlatformCertificate.Client.Pipeline.Steps
             }
 
             // ── Step 3c: Handle response failure or unexpected format ───────────────────────
-            throw HttpException.CertAuthResponseParseFailed($"Failed to parse certificate auth response from server",
+            throw HttpException.CertAuthResponseParseFailed("Failed to parse certificate auth response from server",
                 InternalErrorOpCodes.CertAuthResponseParseFailed);
         }
 
