@@ -16,11 +16,11 @@ namespace IXVEVO.PlatformCertificate.Client.Pipeline.Steps
     /// </summary>
     public class InstallToEfiStep : IPipelineStep
     {
-        private readonly IFirmwarePlatformCertificateInstaller _iFirmwarePlatCertInstaller;
+        private readonly IFirmwarePlatformCertificateInstaller _firmwareInstaller;
         private readonly ILoggerAdapter _logger;
         public InstallToEfiStep(ILoggerAdapter logger, IFirmwarePlatformCertificateInstaller? firmwareInstaller = null)
         {
-            _iFirmwarePlatCertInstaller = firmwareInstaller ?? new FirmwarePlatformCertificateInstaller();
+            _firmwareInstaller = firmwareInstaller ?? new FirmwarePlatformCertificateInstaller();
             _logger = logger ?? NullLoggerAdapter.Instance;
         }
 
@@ -59,7 +59,7 @@ namespace IXVEVO.PlatformCertificate.Client.Pipeline.Steps
             {
                 // SerialNumber can be null when the BIOS read in step 1 failed; it is passed
                 // through as it is.
-                returnCode = _iFirmwarePlatCertInstaller.InstallCertificateBundleFromBytes(context.CertificatePackage, context.SerialNumber, false);
+                returnCode = _firmwareInstaller.InstallCertificateBundleFromBytes(context.CertificatePackage, context.SerialNumber, false);
             }
             catch (CertificateExtractionException ex)
             {
