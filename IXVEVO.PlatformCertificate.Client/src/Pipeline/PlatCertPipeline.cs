@@ -40,7 +40,7 @@ namespace IXVEVO.PlatformCertificate.Client.Pipeline
         public PlatCertPipeline AddStep(IPipelineStep step)
         {
             _steps.Add(step);
-            return this; // ← for fluent chaining (optional)
+            return this; // for fluent chaining
         }
 
         /// <summary>

@@ -126,7 +126,7 @@ namespace IXVEVO.PlatformCertificate.Client.Pipeline.Steps
             //   Fall through so the full pipeline proceeds to download and install a fresh certificate.
             _logger.Information(
                 "EFI consistency check failed: existing certificates were invalid and have been deleted. Proceeding to download.");
-            // Steps 3 onward still run, so a fresh certificate is downloaded and installed.
+            // Steps 2 onward still run, so a fresh certificate is downloaded and installed.
             return Task.FromResult(true);
         }
 
